@@ -15,6 +15,14 @@ using MELDARIA.WPFHelper;
 namespace MELDARIA.DPSP3CommManager
 {
 	/// <summary>
+	/// Keys of the disconnect timer in m_thTimeoutDisconnect; TOUT is the key 1 that Disconnect arms.
+	/// </summary>
+	public enum DISCONNECTORS
+	{
+		TOUT = 1,
+	}
+
+	/// <summary>
 	/// It is a base class for managing communication with the DPSP3 device
 	/// </summary>
     public abstract class DataCommManager
