@@ -43,6 +43,32 @@ static class Ui
         return condition();
     }
 
+    /// <summary>
+    /// The profile beside the running program (the test host): a short keep-alive interval, and
+    /// the IP-setup target pointed at the unit stand-in's address on this machine.
+    /// </summary>
+    public static void UseTestProfile()
+    {
+        string path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(MELDARIA.WPFHelper.ProfileHelper.GetAppPath()),
+            System.IO.Path.GetFileNameWithoutExtension(MELDARIA.WPFHelper.ProfileHelper.GetAppPath()) + ".ini");
+        if (System.IO.File.Exists(path)) return;
+        System.IO.File.WriteAllText(path, "[IntervalSettings]\nPCConnection=200\n[IPConfig]\nTargetAddress=" + UnitAddress + "\n");
+        AppDomain.CurrentDomain.ProcessExit += (s, e) => System.IO.File.Delete(path);
+    }
+
+    /// <summary>The unit stand-in's address on the test NIC (scripts/setup.sh makes it).</summary>
+    public const string UnitAddress = "10.77.0.2";
+
+    /// <summary>A TCP port that is free now.</summary>
+    public static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
     /// <summary>Pumps for the given time.</summary>
     public static void Wait(int milliseconds)
     {

@@ -781,17 +781,17 @@ namespace MELDARIA.DPSP3CommManager
                             break;
 
                         // 値を確認する場合
-                        case DataEditCommand.DseQryGain:
-                        case DataEditCommand.DseQryFilter:
-                        case DataEditCommand.DseQryMatrix:
-                        case DataEditCommand.DseQryXoverDelay:
-                        case DataEditCommand.DseQryDelay:
-                        case DataEditCommand.DseQryComp:
-                        case DataEditCommand.DseQryAttn:
-                        case DataEditCommand.DseQryMute:
-                            // An empty reply under one of these commands goes to OnUpdDSPParam.
-                            // That method acts only if a send result callback is registered under
-                            // the same command value.
+                        case DataEditCommand.DseUpdGain:
+                        case DataEditCommand.DseUpdFilter:
+                        case DataEditCommand.DseUpdMatrix:
+                        case DataEditCommand.DseUpdXoverDelay:
+                        case DataEditCommand.DseUpdDelay:
+                        case DataEditCommand.DseUpdComp:
+                        case DataEditCommand.DseUpdAttn:
+                        case DataEditCommand.DseUpdMute:
+                            // The empty acknowledgement of a parameter update goes to
+                            // OnUpdDSPParam, which finds the send result callback registered
+                            // under the same update command.
                             OnUpdDSPParam(pdem.Command);
                             break;
 
