@@ -174,9 +174,10 @@ namespace MELDARIA.IPConfigHelper
 				byte[] aryTx = CreateQueryPacket(ipNIC);
 
 				//送信先エンドポイントを生成
-				byte[] aryTargetIP = { 255, 255, 255, 255 };
-				// Limited broadcast to every host on the segment; the socket is bound to ipNIC, so
-				// any device that answers replies to that socket's port.
+				byte[] aryTargetIP = GetTargetAddress();
+				// By default the limited broadcast to every host on the segment (the profile's
+				// IPConfig/TargetAddress can name another address); the socket is bound to ipNIC,
+				// so any device that answers replies to that socket's port.
 				IPEndPoint ipTx = new IPEndPoint(new IPAddress(aryTargetIP), (int)g_nTargetPortNo);
 
 				//送信
@@ -225,7 +226,7 @@ namespace MELDARIA.IPConfigHelper
 				byte[] aryTx = CreateWritePacket(cfg);
 
 				//送信先エンドポイントを生成
-				byte[] aryTargetIP = { 255, 255, 255, 255 };
+				byte[] aryTargetIP = GetTargetAddress();
 				IPEndPoint ipTx = new IPEndPoint(new IPAddress(aryTargetIP), (int)g_nTargetPortNo);
 
 				//送信
@@ -265,7 +266,7 @@ namespace MELDARIA.IPConfigHelper
 				byte[] aryTx = CreateCtrlPacket(ipNIC, ctrl);
 
 				//送信先エンドポイントを生成
-				byte[] aryTargetIP = { 255, 255, 255, 255 };
+				byte[] aryTargetIP = GetTargetAddress();
 				IPEndPoint ipTx = new IPEndPoint(new IPAddress(aryTargetIP), (int)g_nTargetPortNo);
 
 				//送信
@@ -702,6 +703,16 @@ namespace MELDARIA.IPConfigHelper
 		#endregion
 
 		#region プライベート関数
+
+		/// <summary>
+		/// 送信先アドレスを取得(プロファイルの IPConfig/TargetAddress、既定はブロードキャスト)
+		/// </summary>
+		/// <returns>バイト配列</returns>
+		private static byte[] GetTargetAddress()
+		{
+			string sAppName = System.IO.Path.GetFileNameWithoutExtension(ProfileHelper.GetAppPath());
+			return IPAddress.Parse(ProfileHelper.GetProfileString(sAppName, "IPConfig", "TargetAddress", "255.255.255.255")).GetAddressBytes();
+		}
 
 		/// <summary>
 		/// パケットのマジックナンバーを生成
