@@ -8,6 +8,7 @@ packages=()
 command -v mono >/dev/null || packages+=(mono-complete)
 command -v ip >/dev/null || packages+=(iproute2)
 command -v arp >/dev/null || [ -x /usr/sbin/arp ] || packages+=(net-tools)
+/usr/bin/python3 -c 'import pyftpdlib' 2>/dev/null || packages+=(python3-pyftpdlib)
 if [ ${#packages[@]} -gt 0 ]; then
     export DEBIAN_FRONTEND=noninteractive
     apt-get update -qq
