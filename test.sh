@@ -3,4 +3,6 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 bash scripts/setup.sh
-dotnet test tests/Tests.csproj --blame-hang-timeout 5min
+# the test host runs from the SDK's folder: the native host stand-in is found through the path
+LD_LIBRARY_PATH="$PWD/stubs/NativeHost${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" \
+    dotnet test tests/Tests.csproj --blame-hang-timeout 5min

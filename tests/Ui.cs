@@ -25,7 +25,7 @@ static class Ui
         Exception error = null;
         var done = new ManualResetEventSlim();
         s_queue.Add(() => { try { body(); } catch (Exception e) { error = e; } finally { done.Set(); } });
-        done.Wait();
+        if (!done.Wait(TimeSpan.FromMinutes(3))) throw new TimeoutException("the test body did not end");
         if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
     }
 

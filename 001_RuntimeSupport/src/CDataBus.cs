@@ -10,6 +10,62 @@ internal class CDataSyncSource
     {
         this.m_dataSyncSource = dataSyncSource;
     }
+    
+    public unsafe void ResultTimeStamp(int areaNo, ulong timeStamp, uint value, int reserved)
+    {
+        IDataSyncSource* dataSyncSource = this.m_dataSyncSource;
+        if (dataSyncSource != null)
+        {
+            NativeModule.IDataSyncSource_ResultTimeStamp(dataSyncSource, areaNo, timeStamp, value, reserved);
+        }
+    }
+    
+    public unsafe void ReadyForStoredData(int areaNo, byte[] data, int result)
+    {
+        IDataSyncSource* dataSyncSource = this.m_dataSyncSource;
+        if (dataSyncSource != null)
+        {
+            NativeModule.IDataSyncSource_ReadyForStoredData(dataSyncSource, areaNo, data, result);
+        }
+    }
+    
+    public unsafe byte[] RequireStoredData(int areaNo, int index)
+    {
+        IDataSyncSource* dataSyncSource = this.m_dataSyncSource;
+        if (dataSyncSource == null)
+        {
+            return null;
+        }
+        return NativeModule.IDataSyncSource_RequireStoredData(dataSyncSource, areaNo, index);
+    }
+    
+    public unsafe ulong RequireTimeStamp(int areaNo, int index)
+    {
+        IDataSyncSource* dataSyncSource = this.m_dataSyncSource;
+        if (dataSyncSource == null)
+        {
+            return 0;
+        }
+        return NativeModule.IDataSyncSource_RequireTimeStamp(dataSyncSource, areaNo, index);
+    }
+    
+    public unsafe void NotifySendStoredData(int areaNo, int result)
+    {
+        IDataSyncSource* dataSyncSource = this.m_dataSyncSource;
+        if (dataSyncSource != null)
+        {
+            NativeModule.IDataSyncSource_NotifySendStoredData(dataSyncSource, areaNo, result);
+        }
+    }
+    
+    public unsafe void WroteStoredData()
+    {
+        IDataSyncSource* dataSyncSource = this.m_dataSyncSource;
+        if (dataSyncSource != null)
+        {
+            NativeModule.IDataSyncSource_WroteStoredData(dataSyncSource);
+        }
+    }
 }
 
 // CDataControlListener
@@ -20,6 +76,24 @@ internal class CDataControlListener
     public unsafe CDataControlListener(IDataControlListener* listener)
     {
         this.m_listener = listener;
+    }
+    
+    public unsafe void ResultEditStatus(int editStatus)
+    {
+        IDataControlListener* listener = this.m_listener;
+        if (listener != null)
+        {
+            NativeModule.IDataControlListener_ResultEditStatus(listener, editStatus);
+        }
+    }
+    
+    public unsafe void ResultPresetNo(int presetNo)
+    {
+        IDataControlListener* listener = this.m_listener;
+        if (listener != null)
+        {
+            NativeModule.IDataControlListener_ResultPresetNo(listener, presetNo);
+        }
     }    
 }
 
@@ -32,6 +106,51 @@ internal class CDataControlListener2
     {
         this.m_listener = listener;
     }
+    
+    public unsafe void ResultMuteAll(bool mutedAll)
+    {
+        IDataControlListener2* listener = this.m_listener;
+        if (listener != null)
+        {
+            NativeModule.IDataControlListener2_ResultMuteAll(listener, mutedAll);
+        }
+    }
+    
+    public unsafe void ResultFrontMute(bool[] frontMute)
+    {
+        IDataControlListener2* listener = this.m_listener;
+        if (listener != null)
+        {
+            NativeModule.IDataControlListener2_ResultFrontMute(listener, frontMute);
+        }
+    }
+    
+    public unsafe void ResultCCStatus(bool[] ccStatus)
+    {
+        IDataControlListener2* listener = this.m_listener;
+        if (listener != null)
+        {
+            NativeModule.IDataControlListener2_ResultCCStatus(listener, ccStatus);
+        }
+    }
+    
+    public unsafe void ResultFANStatus(bool fan)
+    {
+        IDataControlListener2* listener = this.m_listener;
+        if (listener != null)
+        {
+            NativeModule.IDataControlListener2_ResultFANStatus(listener, fan);
+        }
+    }
+    
+    public unsafe void ResultFrontLock(bool locked)
+    {
+        IDataControlListener2* listener = this.m_listener;
+        if (listener != null)
+        {
+            NativeModule.IDataControlListener2_ResultFrontLock(listener, locked);
+        }
+    }
 }
 
 // CDataEditSource
@@ -42,6 +161,44 @@ internal class CDataEditSource
     public unsafe CDataEditSource(IDataEditSource* dataEditSource)
     {
         this.m_dataEditSource = dataEditSource;
+    }
+    
+    public unsafe byte[] CreateQueryData(int address)
+    {
+        IDataEditSource* dataEditSource = this.m_dataEditSource;
+        if (dataEditSource == null)
+        {
+            return new byte[0];
+        }
+        return NativeModule.IDataEditSource_CreateQueryData(dataEditSource, address);
+    }
+    
+    public unsafe void ResultQueryData(int key, byte[] data)
+    {
+        IDataEditSource* dataEditSource = this.m_dataEditSource;
+        if (dataEditSource != null)
+        {
+            NativeModule.IDataEditSource_ResultQueryData(dataEditSource, key, data);
+        }
+    }
+    
+    public unsafe byte[] CreateUpdateData(int address)
+    {
+        IDataEditSource* dataEditSource = this.m_dataEditSource;
+        if (dataEditSource == null)
+        {
+            return new byte[0];
+        }
+        return NativeModule.IDataEditSource_CreateUpdateData(dataEditSource, address);
+    }
+    
+    public unsafe void ResultSendData(int key)
+    {
+        IDataEditSource* dataEditSource = this.m_dataEditSource;
+        if (dataEditSource != null)
+        {
+            NativeModule.IDataEditSource_ResultSendData(dataEditSource, key);
+        }
     }
 }
 
@@ -58,6 +215,20 @@ internal class CDataStoreSource
         this.m_highDateTime = highDateTime;
         this.m_lowDateTime = lowDateTime;
     }
+    
+    /// <summary>
+    /// The preset number byte, then the high and the low time word, big-endian like the rest of
+    /// the wire: 9 bytes.
+    /// </summary>
+    public byte[] CreateData(int index)
+    {
+        return new byte[]
+        {
+            (byte)this.m_presetNo,
+            (byte)(this.m_highDateTime >> 24), (byte)(this.m_highDateTime >> 16), (byte)(this.m_highDateTime >> 8), (byte)this.m_highDateTime,
+            (byte)(this.m_lowDateTime >> 24), (byte)(this.m_lowDateTime >> 16), (byte)(this.m_lowDateTime >> 8), (byte)this.m_lowDateTime,
+        };
+    }
 }
 
 // CPresetNoSource
@@ -69,7 +240,12 @@ internal class CPresetNoSource
     {
         this.m_presetNo = presetNo;
     }
-        
+            
+    public unsafe byte[] CreateData(int index)
+    {
+        return SourceData.Create(this.CreateData, 1);
+    }
+
     
     /// <summary>
     /// Writes the preset number as one byte and returns the count written, or 0 when the buffer has
@@ -98,6 +274,11 @@ internal class CPCConnectionSource
         this.m_pcConnection = pcConnection;
     }
     
+    public unsafe byte[] CreateData(int index)
+    {
+        return SourceData.Create(this.CreateData, 1);
+    }
+    
     /// <summary>
     /// Same one-byte layout as the preset number: 0 bytes when maxLength is below 1, otherwise the
     /// low 8 bits of the connection value.
@@ -122,6 +303,11 @@ internal class CUnitIDSource
     public CUnitIDSource(int unitID)
     {
         this.m_unitID = unitID;
+    }
+    
+    public unsafe byte[] CreateData(int index)
+    {
+        return SourceData.Create(this.CreateData, 1);
     }
     
     /// <summary>
@@ -150,6 +336,11 @@ internal class CMuteAllSource
     public CMuteAllSource([MarshalAs(UnmanagedType.U1)]bool mutedAll)
     {
         this.m_mutedAll = mutedAll;
+    }
+    
+    public unsafe byte[] CreateData(int index)
+    {
+        return SourceData.Create(this.CreateMuteAllData, 1);
     }
     
     /// <summary>
@@ -201,6 +392,11 @@ internal class CFrontMuteSource
         while (num < 6);
     }
     
+    public unsafe byte[] CreateData(int index)
+    {
+        return SourceData.Create(this.CreateFrontMuteData, 6);
+    }
+    
     /// <summary>
     /// Needs room for all six outputs at once: with maxLength 5 nothing is written and 0 is
     /// returned, never a partial set.
@@ -240,6 +436,11 @@ internal class CFrontLockSource
     public CFrontLockSource([MarshalAs(UnmanagedType.U1)]bool locked)
     {
         this.m_frontLock = locked;
+    }
+    
+    public unsafe byte[] CreateData(int index)
+    {
+        return SourceData.Create(this.CreateFrontLockData, 1);
     }
 
     /// <summary>
@@ -384,5 +585,25 @@ internal class CDataStatusManagerNotifier
         {
             NativeModule.CDataStatusManager_OnParamChanged(owner, command, chArea, channel, offset);
         }
+    }
+}
+
+
+// The managed form of the sources' CreateData, as the managers call it: an array filled through
+// the written byte* form.
+internal unsafe delegate int DataWriter(byte* data, int maxLength);
+
+internal static class SourceData
+{
+    internal static unsafe byte[] Create(DataWriter write, int maxLength)
+    {
+        byte[] buffer = new byte[maxLength];
+        int length;
+        fixed (byte* data = buffer)
+        {
+            length = write(data, maxLength);
+        }
+        System.Array.Resize(ref buffer, length);
+        return buffer;
     }
 }

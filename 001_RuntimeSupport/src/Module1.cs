@@ -12,86 +12,86 @@ using MELDARIA.SP3Network;
 using MELDARIA.DPSP3CommManager;
 
 internal partial class Module1 {
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe CPtrList* PtrListConstruct(CPtrList* p0,
 		int
 		p1);
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* PtrListRemoveHead(CPtrList* p0);
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe __POSITION* PtrListAddTail(CPtrList* p0,
 		void* p1);
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void PtrListDestruct(CPtrList* p0);
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void FreeMemory(void* p0);
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void delete(void* p0);
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ATL.j* StringConstruct(ATL.j*
 		p0);
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void StringDestruct(ATL.j*
 		p0);
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void AfxThrowInvalidArgException();
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ATL.j* StringAssign(ATL.j*
 		p0,
 		char* p1);
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ATL.j* StringConstruct(ATL.j*
 		p0,
 		char* p1);
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* @new(uint
 		p0);
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* memcpy(void* p0,
 		void* p1,
 		uint
 		p2);
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe char* StringGetText(ATL.ag*
 		p0);
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe __POSITION* StringListAddTail(CStringList* p0,
 		char* p1);
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe AFX_MODULE_STATE* AfxGetModuleState();
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* LocalFree(void* p0);
@@ -149,9 +149,10 @@ internal partial class Module1 {
 		TCPIPSettingInfo info = Module1.SettingInfoRootGet((m*) *(int*) s);
 		long gatewayValue;
 		long maskValue;
-		// Each uint arrives with the first octet in its low byte, so it is byte-swapped and masked
-		// to 32 bits for the IPAddress(long) constructor. On a little-endian host, 0xC0A8010A
-		// becomes 0x0A01A8C0, which is 10.1.168.192.
+		// Each uint arrives with the first octet in its high byte, as the getters return it, so it
+		// is byte-swapped and masked to 32 bits for the IPAddress(long) constructor, which reads
+		// the first octet from the low byte. On a little-endian host, 0xC0A8010A becomes
+		// 0x0A01A8C0, which is 192.168.1.10.
 		info.HostAddress = new IPAddress(unchecked(IPAddress.HostToNetworkOrder(unchecked((int) nIPAddress)) & 4294967295L));
 		maskValue = IPAddress.HostToNetworkOrder(unchecked((int) nSubnetMask));
 		info.SubnetMask = new IPAddress(unchecked(maskValue & 4294967295L));
@@ -480,7 +481,7 @@ internal partial class Module1 {
 		}
 	}
 	internal static unsafe void DataEditManagerUpdateFrontMute(CDataEditManager* s,
-		a.ah*
+		FRONT_MUTE*
 		frontMute)
 	{
 		int manager = *(int*)((IntPtr) s + 8);
@@ -722,7 +723,7 @@ internal partial class Module1 {
 		{
 			return false;
 		}
-		DataCommManager dataCommManager = (DataCommManager) Module1.EditManagerRootGet((ai*) manager);
+		DataCommManager dataCommManager = (DataCommManager) Module1.StatusManagerRootGet((ar*) manager);
 		bool result = dataCommManager.Connected == expected;
 		return (bool) result;
 	}
