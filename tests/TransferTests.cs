@@ -97,7 +97,7 @@ public class TransferTests
                 Assert.Equal(upload.OrderBy(p => p), upload);
                 Assert.Equal(100, upload.Last());
                 Assert.Contains("progress Reconnect 100", events);
-                Assert.Equal(File.ReadAllBytes(Path.Combine(unit.FtpRoot, "data", "firmware.bin")).Length, 32768);
+                Assert.Equal(32768, File.ReadAllBytes(Path.Combine(unit.FtpRoot, "data", "firmware.bin")).Length);
             }
         });
     }

@@ -32,15 +32,7 @@ static class Ui
     /// <summary>Pumps until the condition holds or the time is up; returns the condition.</summary>
     public static bool Pump(Func<bool> condition, int milliseconds = 10000)
     {
-        var frame = new DispatcherFrame();
-        var watch = Stopwatch.StartNew();
-        var timer = new DispatcherTimer(TimeSpan.FromMilliseconds(10), DispatcherPriority.Background,
-            (s, e) => { if (condition() || watch.ElapsedMilliseconds > milliseconds) frame.Continue = false; },
-            Dispatcher.CurrentDispatcher);
-        timer.Start();
-        Dispatcher.PushFrame(frame);
-        timer.Stop();
-        return condition();
+        return Host.Pump(condition, milliseconds);
     }
 
     /// <summary>

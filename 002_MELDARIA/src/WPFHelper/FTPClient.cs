@@ -27,11 +27,8 @@ namespace MELDARIA.WPFHelper
 
         public static void UploadFile(string sUri, Stream stream, EventHandler<FTPResultEventArgs> dlgResult, EventHandler<FTPProcessEventArgs> dlgProcess, bool bFast)
         {
-            Dispatcher dsp = CommonDispatcher.GetDispatcher();
-            Uri uri = new Uri(sUri);
-            ThreadPool.QueueUserWorkItem(delegate
+            Run(sUri, dlgResult, (uri, dsp) =>
             {
-                FTPResultEventArgs result;
                 try
                 {
                     FtpWebRequest request = CreateRequest(uri, WebRequestMethods.Ftp.UploadFile, bFast);
@@ -49,22 +46,36 @@ namespace MELDARIA.WPFHelper
                         }
                     }
                     request.GetResponse().Close();
-                    result = new FTPResultEventArgs(uri, true);
-                }
-                catch (Exception ex)
-                {
-                    LoggingHelper.ErrorLog(ex);
-                    result = new FTPResultEventArgs(uri, ex);
+                    return new FTPResultEventArgs(uri, true);
                 }
                 finally
                 {
                     stream.Close();
                 }
-                dsp.BeginInvoke(DispatcherPriority.Normal, dlgResult, null, result);
             });
         }
 
         public static void DownloadFile(string sUri, EventHandler<FTPResultEventArgs> dlgResult, bool bFast)
+        {
+            Run(sUri, dlgResult, (uri, dsp) =>
+            {
+                FtpWebRequest request = CreateRequest(uri, WebRequestMethods.Ftp.DownloadFile, bFast);
+                MemoryStream ms = new MemoryStream();
+                using (WebResponse response = request.GetResponse())
+                using (Stream responseStream = response.GetResponseStream())
+                {
+                    responseStream.CopyTo(ms);
+                }
+                ms.Position = 0;
+                return new FTPResultEventArgs(uri, true, ms);
+            });
+        }
+
+        /// <summary>
+        /// Runs a transfer on a worker thread and raises its result, or its failure, on the
+        /// dispatcher of CommonDispatcher.
+        /// </summary>
+        private static void Run(string sUri, EventHandler<FTPResultEventArgs> dlgResult, Func<Uri, Dispatcher, FTPResultEventArgs> transfer)
         {
             Dispatcher dsp = CommonDispatcher.GetDispatcher();
             Uri uri = new Uri(sUri);
@@ -73,15 +84,7 @@ namespace MELDARIA.WPFHelper
                 FTPResultEventArgs result;
                 try
                 {
-                    FtpWebRequest request = CreateRequest(uri, WebRequestMethods.Ftp.DownloadFile, bFast);
-                    MemoryStream ms = new MemoryStream();
-                    using (WebResponse response = request.GetResponse())
-                    using (Stream responseStream = response.GetResponseStream())
-                    {
-                        responseStream.CopyTo(ms);
-                    }
-                    ms.Position = 0;
-                    result = new FTPResultEventArgs(uri, true, ms);
+                    result = transfer(uri, dsp);
                 }
                 catch (Exception ex)
                 {
