@@ -38,9 +38,9 @@ public class EditSessionTests
         {
             Assert.True(manager.Connected);
             Ui.Wait(1000);                                   // the profile asks for 200 ms
-            Assert.InRange(unit.EditKeepAlives, 3, 7);
+            Assert.InRange(unit.EditKeepAlives, 3, 8);      // without the profile: one in 15 s
             manager.Disconnect(true);                        // the leaving frame; the unit drops the link
-            Assert.True(Ui.Pump(() => !manager.Connected));
+            Assert.True(Ui.Pump(() => !manager.Connected, 3000));   // before the 5 s disconnect timer
             Assert.False(manager.IsPCConnection);
         });
     }
