@@ -1,11 +1,10 @@
 // Runs every test body on one long-lived thread, the thread whose dispatcher the library's
-// CommonDispatcher takes, and pumps that dispatcher with a DispatcherFrame while a test waits.
+// CommonDispatcher takes, and pumps that dispatcher (through Host.Pump) while a test waits.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Runtime.ExceptionServices;
 using System.Threading;
-using System.Windows.Threading;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
