@@ -31,12 +31,17 @@ internal partial class Module1
 		return new IPAddress(unchecked(IPAddress.HostToNetworkOrder(unchecked((int) nIPAddress)) & 4294967295L));
 	}
 
+	/// <summary>
+	/// Makes one manager in the root at offset 12; the roots at 4 and 8 point at the same manager,
+	/// so that the one session that Connect opens serves all calls and Disconnect closes it.
+	/// </summary>
 	internal static unsafe CDataEditManager* DataEditManagerConstruct(CDataEditManager* s)
 	{
 		*(int*) s = 0;
-		Module1.CreateDataEditManagerRef((void**)((IntPtr) s + 4));
-		Module1.CreateDataEditManagerRef((void**)((IntPtr) s + 8));
 		Module1.CreateDataEditManagerRef((void**)((IntPtr) s + 12));
+		DataEditManager manager = Module1.EditManagerRootGet((ai*) *(int*)((IntPtr) s + 12));
+		*(int*)((IntPtr) s + 4) = (int) Module1.EditManagerRootSet(Module1.EditManagerRootConstruct((ai*) Module1.@new((uint) 4)), manager);
+		*(int*)((IntPtr) s + 8) = (int) Module1.EditManagerRootSet(Module1.EditManagerRootConstruct((ai*) Module1.@new((uint) 4)), manager);
 		return s;
 	}
 
@@ -49,8 +54,8 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Keeps the observer at offset 0 and opens the three managers; the offset-12 one reports its
-	/// opening and closing to the observer.
+	/// Keeps the observer at offset 0 and opens the manager, which reports its opening and closing
+	/// to the observer.
 	/// </summary>
 	internal static unsafe bool DataEditManagerConnect(CDataEditManager* s,
 		uint
@@ -61,13 +66,10 @@ internal partial class Module1
 		observer)
 	{
 		*(int*) s = (int) observer;
-		IPAddress target = ToIPAddress(nIPAddress);
-		Module1.EditManagerRootGet((ai*) *(int*)((IntPtr) s + 4)).BeginConnect(target, port);
-		Module1.EditManagerRootGet((ai*) *(int*)((IntPtr) s + 8)).BeginConnect(target, port);
 		CDataEditManagerNotifier notifier = new CDataEditManagerNotifier(s);
 		Action<int, uint, uint, int> notifyOpened = notifier.NotifyOpened;
 		Action<int> notifyClosed = notifier.NotifyClosed;
-		return Module1.EditManagerRootGet((ai*) *(int*)((IntPtr) s + 12)).BeginConnectEx(target, port, notifyOpened, notifyClosed);
+		return Module1.EditManagerRootGet((ai*) *(int*)((IntPtr) s + 12)).BeginConnectEx(ToIPAddress(nIPAddress), port, notifyOpened, notifyClosed);
 	}
 
 	/// <summary>Changes the unit ID on a connection of its own; the observer gets the result.</summary>

@@ -23,7 +23,11 @@ namespace UnitStandIn
                     case "--edit-port": Console.WriteLine("edit      {0}:{1}", address, unit.StartEdit(int.Parse(value))); i++; break;
                     case "--status-port": Console.WriteLine("status    {0}:{1}", address, unit.StartStatus(int.Parse(value))); i++; break;
                     case "--firmware-port": Console.WriteLine("firmware  {0}:{1}", address, unit.StartFirmware(int.Parse(value))); i++; break;
-                    case "--ftp": unit.StartFtp(); Console.WriteLine("ftp       {0}:21 over {1}", address, unit.FtpRoot); break;
+                    case "--ftp":
+                        try { unit.StartFtp(); }
+                        catch (InvalidOperationException e) { Console.Error.WriteLine(e.Message); return 1; }
+                        Console.WriteLine("ftp       {0}:21 over {1}", address, unit.FtpRoot);
+                        break;
                     case "--ip-setup": unit.StartIpSetup(); Console.WriteLine("ip setup  udp *:{0}", Unit.IpSetupPort); break;
                     case "--refuse-pc": unit.PCConnectionAllowed = false; break;
                     case "--also":
