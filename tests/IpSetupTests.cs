@@ -101,6 +101,35 @@ public class IpSetupTests
             IPConfig.Write(IPAddress.Parse("10.77.0.2"), cfg, writes.Add);
             Assert.True(Ui.Pump(() => writes.Count == 1, 15000));
             Assert.Null(writes[0]);
+
+            // a NIC address this machine does not hold: no socket, and the callbacks still end
+            var ended = new List<object>();
+            IPAddress gone = IPAddress.Parse("10.77.0.99");
+            IPConfig.Write(gone, cfg, a => ended.Add(a));
+            IPConfig.Ctrl(gone, new TOAIPCTRLACK(CTRLCMD.CC_RESET, unit.Units[0].Mac), a => ended.Add(a));
+            Assert.True(Ui.Pump(() => ended.Count == 2, 2000));
+            Assert.All(ended, Assert.Null);
+        });
+    }
+
+    [Fact]
+    public void ADatagramThatIsNoReplyEndsTheSearchWithNull()
+    {
+        Ui.Run(() =>
+        {
+            Ui.UseTestProfile();
+            using (var echo = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Parse(Ui.UnitAddress), Unit.IpSetupPort)))
+            {
+                echo.Client.ReceiveTimeout = 5000;
+                var found = new List<TOAIPCFG>();
+                bool ended = false;
+                IPConfig.Search(s_nic, cfg => { if (cfg == null) ended = true; else found.Add(cfg); });
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                byte[] request = echo.Receive(ref from);
+                echo.Send(request, request.Length, from);  // the request itself comes back
+                Assert.True(Ui.Pump(() => ended, 3000));    // before the 5 s wait for replies
+                Assert.Empty(found);
+            }
         });
     }
 

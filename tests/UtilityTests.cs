@@ -29,12 +29,15 @@ public class UtilityTests
         Assert.Equal(5, fq.ReadByte());
         Assert.Equal(new byte[] { 6, 7, 8, 9, 10, 11, 12 }, fq.Read(100));
         Assert.Equal(0, fq.GetCount());
+        Assert.Equal(0, fq.ReadByte());                    // nothing queued: nothing taken
+        Assert.Equal(0, fq.GetCount());
     }
 
     [Fact]
     public void IPHelperConvertsAndChecksEntries()
     {
         Assert.Equal(0x0A000005L, IPHelper.GetValueOfIPAddress(IPHelper.ConvIPAddress("10.0.0.5")));
+        Assert.Equal(0xC0A8010AL, IPHelper.GetValueOfIPAddress(IPHelper.ConvIPAddress("192.168.1.10")));
         int value;
         Assert.True(IPHelper.IsValidEntry("255", out value));
         Assert.Equal(255, value);
@@ -57,6 +60,10 @@ public class UtilityTests
             Assert.True(th.IsEnabled("key"));
             Assert.True(Ui.Pump(() => ticks == 3, 5000));
             Assert.False(th.IsEnabled("key"));
+            th.Start("key", 20);
+            th.RegisterTimer("key", (s, e) => { });       // a running timer is replaced: it ticks no more
+            Ui.Wait(200);
+            Assert.Equal(3, ticks);
             th.Start("key", 20);
             th.Close();
             Assert.False(th.IsEnabled("key"));
@@ -86,6 +93,12 @@ public class UtilityTests
         Assert.True(ack.Parsing(Queue((byte)'D', 0x14, 0, 0)));
         Assert.Equal(DataEditCommand.DseUpdPresetNo, ack.Command);
 
+        // one parser, two messages with bodies in a row
+        var two = Queue((byte)'D', 0x04, 0, 2, 1, 5, (byte)'D', 0x04, 0, 2, 1, 6);
+        Assert.True(parser.Parsing(two));
+        Assert.True(parser.Parsing(two));
+        Assert.Equal(new byte[] { 6 }, parser.Data[0]);
+
         var ex = Assert.Throws<Exception>(() => new ParseDataEditMessage().Parsing(Queue((byte)'U', 0x04, 0, 0)));
         Assert.Equal("Format Error", ex.Message);
     }
@@ -100,6 +113,11 @@ public class UtilityTests
         Assert.True(parser.Parsing(fq));
         Assert.Equal(DataStatusCommand.DstChgGain, parser.Command);
         Assert.Equal(new byte[] { 4, 5, 6 }, parser.Data[1]);
+        // the same parser goes on with the next message
+        fq.Write(new byte[] { (byte)'D', 0x01, 0x00, 0x02, 1, 6 });
+        Assert.True(parser.Parsing(fq));
+        Assert.Equal(DataStatusCommand.DstChgPresetNo, parser.Command);
+        Assert.Equal(new byte[] { 6 }, parser.Data[0]);
 
         // more items than the body holds
         var tooMany = Assert.Throws<System.IO.InvalidDataException>(() => new ParseDataStatusMessage().Parsing(Queue((byte)'D', 0x10, 0x00, 0x04, 2, 1, 2, 3)));

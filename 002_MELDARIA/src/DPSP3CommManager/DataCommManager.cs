@@ -336,9 +336,8 @@ namespace MELDARIA.DPSP3CommManager
             if (this.m_ctrl != null && this.m_ctrl.Connected)
             {
                 this.m_ctrl.Disconnect();
-                // The reference is dropped at once, so Connected turns false, and OnClose finishes
-                // the teardown when the device closes its side.
-                this.m_ctrl = null;
+                // The reference is kept, so OnClose finishes the teardown when the device closes
+                // its side, and OnDisconnectTimeout closes the socket when the device does not.
 
                 // Exit processing is EndOfReceive notification (OnClose)
                 if (this.m_thTimeoutDisconnect == null)

@@ -1141,9 +1141,9 @@ namespace MELDARIA.DPSP3CommManager
                     MemoryStream ms = new MemoryStream(abData);
                     string sDestUri = string.Format("ftp://{0}/{1}", TargetIPAddress, sFileName);
                     FTPClient.UploadFile(sDestUri, ms, OnFTPSendStoredData, !isFinal/*fast*/);
+                    m_thTimeout.Start(TIMEOUT.FTPWAIT, g_nWaitReceive);
                 }
             }
-            m_thTimeout.Start(TIMEOUT.FTPWAIT, g_nWaitReceive);
         }
 
         /// <summary>

@@ -106,6 +106,7 @@ namespace MELDARIA.DPSP3CommManager
             if ((true == m_bWaitContents) && (fq.GetCount() >= ContentsLength))
             {
                 byte[] aryContents = fq.Read(ContentsLength);
+                m_bWaitContents = false;
                 BinaryReader binReader = new BinaryReader(new MemoryStream(aryContents));
 
                 // データ全ての長さ

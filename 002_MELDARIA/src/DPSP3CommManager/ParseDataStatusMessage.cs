@@ -153,6 +153,7 @@ namespace MELDARIA.DPSP3CommManager
                 // Reads exactly the declared body length; any further queued bytes stay in the
                 // queue for the next message.
                 byte[] bData = fq.Read(this.ContentsLength);
+                this.m_bWaitContents = false;
                 MemoryStream mem = new MemoryStream(bData);
                 BinaryReader br = new BinaryReader(mem);
 

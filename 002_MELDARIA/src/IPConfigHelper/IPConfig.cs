@@ -232,10 +232,17 @@ namespace MELDARIA.IPConfigHelper
 				//送信
 				Instance.m_thTimeout.Start(MessageID.ID_FIRST, g_nTimeout1);
 				// No reference is returned to the caller; the exchange ends only through
-				// OnReceive, OnTimeout or an exception, and each of these calls DeleteResource.
+				// OnReceive, OnTimeout or an exception, and each of these calls DeleteResource;
+				// as in Search, a failure here posts null to the callback.
 				Instance.m_sock.SendTo(aryTx, ipTx);
 			}
 			catch (Exception ex) {
+				//ディスパッチャにnullを入れて呼び出して終了
+				CommonDispatcher.GetDispatcher().BeginInvoke(
+					DispatcherPriority.Normal,
+					dlgResultCallback,
+					null);
+
 				//解放
 				if (Instance != null) Instance.Dispose();
 
@@ -274,6 +281,12 @@ namespace MELDARIA.IPConfigHelper
 				Instance.m_sock.SendTo(aryTx, ipTx);
 			}
 			catch (Exception ex) {
+				//ディスパッチャにnullを入れて呼び出して終了
+				CommonDispatcher.GetDispatcher().BeginInvoke(
+					DispatcherPriority.Normal,
+					dlgResultCallback,
+					null);
+
 				//解放
 				if (Instance != null) Instance.Dispose();
 
@@ -525,8 +538,8 @@ namespace MELDARIA.IPConfigHelper
 		/// <param name="ar"></param>
 		private void OnReceive(IAsyncResult ar)
 		{
-			// Any failure, including a reply that passes none of the checks below, releases the
-			// socket and timer and is logged.
+			// Any failure, including a reply that passes none of the checks below, posts null to
+			// the callback, releases the socket and timer and is logged.
 			try {
 				SockState sockState = ar.AsyncState as SockState;
 				Socket sockCurrent = sockState.GetSocket();
@@ -596,9 +609,9 @@ namespace MELDARIA.IPConfigHelper
 
 								//次のタイムアウトを設定
 								if (m_thTimeout != null) m_thTimeout.Start(MessageID.ID_FIRST, g_nTimeout2);
-								// A search stays open for more replies and only the timeout ends
-								// it, so a null sent to the search callback marks the end of the
-								// result list.
+								// A search stays open for more replies until the timeout, or a
+								// datagram that is no reply, ends it; a null sent to the search
+								// callback marks the end of the result list.
 								return;
 							}
 						} else if (aryReceive[6] == g_bRespWrite) {
@@ -651,6 +664,9 @@ namespace MELDARIA.IPConfigHelper
 				throw new Exception(MELDARIA.DPSP3Comm.Properties.Resources.MES_RECEIVEDDATA_INCORRECT + "\n");
 			}
 			catch (Exception ex) {
+				// While the exchange is still open, the callback gets null as on a timeout.
+				if (m_thTimeout != null) OnTimeout(this, EventArgs.Empty);
+
 				//リソース解放
 				DeleteResource();
 

@@ -77,8 +77,8 @@ namespace MELDARIA.WPFHelper
 
             try
             {
-                m_rwl.AcquireReaderLock(-1);
-                if (null == m_aryBuffer)
+                m_rwl.AcquireWriterLock(-1);
+                if (null == m_aryBuffer || 0 == m_nDataCount)
                 {
                     return 0;
                 }
@@ -110,7 +110,7 @@ namespace MELDARIA.WPFHelper
         {
             try
             {
-                m_rwl.AcquireReaderLock(-1);
+                m_rwl.AcquireWriterLock(-1);
                 if (null == m_aryBuffer)
                 {
                     return null;

@@ -18,7 +18,7 @@ namespace MELDARIA.WPFHelper
             byte[] arybyIp = ipa.GetAddressBytes();
             Int32 nTmp = BitConverter.ToInt32(arybyIp, 0);
             nTmp = IPAddress.NetworkToHostOrder(nTmp);
-            return nTmp;
+            return (uint) nTmp;
         }
 
         /// <summary>

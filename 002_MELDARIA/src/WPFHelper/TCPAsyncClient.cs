@@ -322,13 +322,12 @@ namespace MELDARIA.WPFHelper
                 //相手が Shutdown を読んで切断。
                 if (se.SocketErrorCode == SocketError.ConnectionReset)
                 {
-                    // A reset or a timeout both end in Close; any other socket error code ends the
-                    // receive chain without closing and without logging.
+                    // Every socket error ends in Close; only a reset goes unlogged.
                     Close();
                 }
 
                 //タイムアウト
-                if (se.SocketErrorCode == SocketError.TimedOut)
+                if (se.SocketErrorCode != SocketError.ConnectionReset)
                 {
                     Close();
                     LoggingHelper.ErrorLog(se);
@@ -368,9 +367,16 @@ namespace MELDARIA.WPFHelper
 
                 //送信完了
                 SocketError err;
-                // err is filled but not examined, so ProcessSend is posted whenever EndSend
-                // returns without throwing.
+                // A send error ends the connection through Close, as a receive error does, and
+                // ProcessSend is posted only for a send that succeeded.
                 sock.EndSend(ar, out err);
+
+                //送信エラー
+                if (err != SocketError.Success)
+                {
+                    Close();
+                    return;
+                }
 
                 //送信ユーザコールバック処理
                 if (ProcessSend != null)
@@ -537,8 +543,9 @@ namespace MELDARIA.WPFHelper
             catch (Exception e)
             {
                 LoggingHelper.ErrorLog(e);
+                sock.Close();
 				// On a failure raised during the call, ProcessConnect stays set but is never
-				// posted, and null tells the caller no attempt is pending.
+				// posted, the new socket is closed, and null tells the caller no attempt is pending.
 				return null;
             }
 
@@ -580,6 +587,7 @@ namespace MELDARIA.WPFHelper
             catch (Exception e)
             {
                 LoggingHelper.ErrorLog(e);
+                sock.Close();
                 // As in the other overload, null means the attempt failed immediately and only the
                 // log records why.
                 return null;

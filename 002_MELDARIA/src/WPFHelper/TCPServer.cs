@@ -48,12 +48,18 @@ namespace MELDARIA.WPFHelper
             try
             {
                 sockListener = ar.AsyncState as Socket;
-                // If EndAccept throws, the catch only logs the error, and because the next
-                // BeginAccept is issued only after EndAccept, accepting on this port stops.
-                Socket sock = sockListener.EndAccept(ar);
-
-                // Restart asynchronous reception
-                sockListener.BeginAccept(new AsyncCallback(OnAccept), sockListener);
+                // The next BeginAccept is issued even if EndAccept throws, so a connection that
+                // fails during the handshake does not stop accepting on this port.
+                Socket sock;
+                try
+                {
+                    sock = sockListener.EndAccept(ar);
+                }
+                finally
+                {
+                    // Restart asynchronous reception
+                    sockListener.BeginAccept(new AsyncCallback(OnAccept), sockListener);
+                }
 
                 // Handling received sockets
                 IPEndPoint ep = sock.LocalEndPoint as IPEndPoint;
@@ -82,7 +88,16 @@ namespace MELDARIA.WPFHelper
             this.m_dicProcessAccept[nListenPort] = dlgProcessAccept;
 
             Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            sock.Bind(new IPEndPoint(IPAddress.Any, nListenPort));
+            try
+            {
+                sock.Bind(new IPEndPoint(IPAddress.Any, nListenPort));
+            }
+            catch
+            {
+                // A port already in use leaves no socket behind.
+                sock.Close();
+                throw;
+            }
             // The backlog is one pending connection, so further waiting connections may be refused
             // until the loop accepts the current one.
             sock.Listen(1);

@@ -63,7 +63,8 @@ namespace MELDARIA.WPFHelper
 			dtTimer.Tag = key;
 			dtTimer.Tick += ehCallback;
 			// Because this is an indexer assignment, registering the same key twice replaces the
-			// entry instead of throwing, and the replaced timer is not stopped here.
+			// entry instead of throwing; the replaced timer is stopped first, so it ticks no more.
+			Stop(key);
 			m_dicTimers[key] = dtTimer;
 		}
 		
