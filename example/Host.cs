@@ -37,7 +37,7 @@ internal static unsafe class Host
     public static void FreeList(CBrowseElementList* list)
     {
         Module1.BrowseElementListRemoveAll(list);
-        Module1.TypedPtrListDestruct((k*)list);
+        Module1.TypedPtrListDestruct((CBrowseElementPtrList*)list);
         Module1.delete(list);
     }
 

@@ -86,7 +86,7 @@ public unsafe class BridgeTests
     public void ElementGettersAndSettersMeetTheInfo()
     {
         TCPIPSettingInfo info = Info();
-        CBrowseElement* e = Module1.nt(info);
+        CBrowseElement* e = Module1.NewBrowseElement(info);
         Assert.Same(info, Module1.GetSettingInfo(Module1.BrowseElementGetAdaptee(e)));
 
         Module1.BrowseElementSetIPSetting(e, Host.IP("192.168.1.10"), Host.IP("255.255.0.0"), Host.IP("192.168.0.1"));
@@ -124,7 +124,7 @@ public unsafe class BridgeTests
     {
         TCPIPSettingInfo info = Info();
         infos.Add(new WeakReference(info));
-        return Module1.nt(info);
+        return Module1.NewBrowseElement(info);
     }
 
     static bool Collected(WeakReference info)
@@ -141,16 +141,16 @@ public unsafe class BridgeTests
         var infos = new List<WeakReference>();
         CBrowseElementList* borrowed = Host.NewList(false), owning = Host.NewList(true), target = Host.NewList(true);
         CBrowseElement* a = Element(infos), b = Element(infos), c = Element(infos);
-        Module1.BrowseElementListAddTail((k*)borrowed, a);
-        Module1.BrowseElementListAddTail((k*)borrowed, b);
+        Module1.BrowseElementListAddTail((CBrowseElementPtrList*)borrowed, a);
+        Module1.BrowseElementListAddTail((CBrowseElementPtrList*)borrowed, b);
         Module1.BrowseElementListRemoveAll(borrowed);
         Assert.Equal(0, borrowed->list.list.nCount);
         Assert.Equal("10.0.0.5", Host.IP(Module1.BrowseElementGetIPAddress(a)));   // not destroyed
         Assert.False(Collected(infos[0]));
 
-        Module1.BrowseElementListAddTail((k*)owning, a);
-        Module1.BrowseElementListAddTail((k*)owning, b);
-        Module1.BrowseElementListAddTail((k*)target, c);
+        Module1.BrowseElementListAddTail((CBrowseElementPtrList*)owning, a);
+        Module1.BrowseElementListAddTail((CBrowseElementPtrList*)owning, b);
+        Module1.BrowseElementListAddTail((CBrowseElementPtrList*)target, c);
         Module1.BrowseElementListMoveFrom(target, owning);  // the target's own element is destroyed
         Assert.Equal(0, owning->list.list.nCount);
         Assert.Equal(new[] { (IntPtr)a, (IntPtr)b }, Host.Elements(target));

@@ -1,6 +1,6 @@
 // Module1's functions that the rest of it and the host call and that Module1.cs does not hold:
-// the element wrapper nt, and the construction and connection of CDataEditManager and
-// CDataStatusManager.
+// the element wrapper NewBrowseElement, and the construction and connection of CDataEditManager
+// and CDataStatusManager.
 using System;
 using System.Net;
 using MELDARIA.DPSP3CommManager;
@@ -14,7 +14,7 @@ internal partial class Module1
 	/// <summary>
 	/// Wraps an info in a new CBrowseElement, whose adaptee is a new root cell holding the info.
 	/// </summary>
-	internal static unsafe CBrowseElement* nt(TCPIPSettingInfo info)
+	internal static unsafe CBrowseElement* NewBrowseElement(TCPIPSettingInfo info)
 	{
 		int adaptee = 0;
 		Module1.CreateSettingInfoRef(info, (void**) &adaptee);
@@ -39,9 +39,9 @@ internal partial class Module1
 	{
 		*(int*) s = 0;
 		Module1.CreateDataEditManagerRef((void**)((IntPtr) s + 12));
-		DataEditManager manager = Module1.EditManagerRootGet((ai*) *(int*)((IntPtr) s + 12));
-		*(int*)((IntPtr) s + 4) = (int) Module1.EditManagerRootSet(Module1.EditManagerRootConstruct((ai*) Module1.@new((uint) 4)), manager);
-		*(int*)((IntPtr) s + 8) = (int) Module1.EditManagerRootSet(Module1.EditManagerRootConstruct((ai*) Module1.@new((uint) 4)), manager);
+		DataEditManager manager = Module1.EditManagerRootGet((EditManagerRoot*) *(int*)((IntPtr) s + 12));
+		*(int*)((IntPtr) s + 4) = (int) Module1.EditManagerRootSet(Module1.EditManagerRootConstruct((EditManagerRoot*) Module1.@new((uint) 4)), manager);
+		*(int*)((IntPtr) s + 8) = (int) Module1.EditManagerRootSet(Module1.EditManagerRootConstruct((EditManagerRoot*) Module1.@new((uint) 4)), manager);
 		return s;
 	}
 
@@ -69,7 +69,7 @@ internal partial class Module1
 		CDataEditManagerNotifier notifier = new CDataEditManagerNotifier(s);
 		Action<int, uint, uint, int> notifyOpened = notifier.NotifyOpened;
 		Action<int> notifyClosed = notifier.NotifyClosed;
-		return Module1.EditManagerRootGet((ai*) *(int*)((IntPtr) s + 12)).BeginConnectEx(ToIPAddress(nIPAddress), port, notifyOpened, notifyClosed);
+		return Module1.EditManagerRootGet((EditManagerRoot*) *(int*)((IntPtr) s + 12)).BeginConnectEx(ToIPAddress(nIPAddress), port, notifyOpened, notifyClosed);
 	}
 
 	/// <summary>Changes the unit ID on a connection of its own; the observer gets the result.</summary>
@@ -107,7 +107,7 @@ internal partial class Module1
 		{
 			CPCConnectionSource pcConnectionSource = new CPCConnectionSource(pcConnection);
 			Func<int, byte[]> createData = pcConnectionSource.CreateData;
-			Module1.EditManagerRootGet((ai*) manager).UpdatePCConnection(createData);
+			Module1.EditManagerRootGet((EditManagerRoot*) manager).UpdatePCConnection(createData);
 		}
 	}
 
@@ -136,7 +136,7 @@ internal partial class Module1
 		int
 		port)
 	{
-		DataStatusManager manager = Module1.StatusManagerRootGet((ar*) *(int*)((IntPtr) s + 4));
+		DataStatusManager manager = Module1.StatusManagerRootGet((StatusManagerRoot*) *(int*)((IntPtr) s + 4));
 		CDataStatusManagerNotifier notifier = new CDataStatusManagerNotifier(s);
 		manager.AttachNotifyFrontLock(notifier.NotifyFrontLock);
 		manager.AttachChangePresetNo(notifier.LoadPreset);

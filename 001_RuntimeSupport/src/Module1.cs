@@ -42,12 +42,12 @@ internal partial class Module1 {
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ATL.j* StringConstruct(ATL.j*
+	internal static extern unsafe ATL.CStringT* StringConstruct(ATL.CStringT*
 		p0);
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void StringDestruct(ATL.j*
+	internal static extern unsafe void StringDestruct(ATL.CStringT*
 		p0);
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -56,13 +56,13 @@ internal partial class Module1 {
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ATL.j* StringAssign(ATL.j*
+	internal static extern unsafe ATL.CStringT* StringAssign(ATL.CStringT*
 		p0,
 		char* p1);
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ATL.j* StringConstruct(ATL.j*
+	internal static extern unsafe ATL.CStringT* StringConstruct(ATL.CStringT*
 		p0,
 		char* p1);
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
@@ -80,7 +80,7 @@ internal partial class Module1 {
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe char* StringGetText(ATL.ag*
+	internal static extern unsafe char* StringGetText(ATL.CSimpleStringT*
 		p0);
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -122,19 +122,19 @@ internal partial class Module1 {
 	/// </summary>
 	internal static unsafe uint BrowseElementGetIPAddress(CBrowseElement* s)
 	{
-		return (uint)MELDARIA.WPFHelper.IPHelper.GetValueOfIPAddress(Module1.SettingInfoRootGet((m*) *(int*) s).HostAddress);
+		return (uint)MELDARIA.WPFHelper.IPHelper.GetValueOfIPAddress(Module1.SettingInfoRootGet((SettingInfoRoot*) *(int*) s).HostAddress);
 	}
 	internal static unsafe uint BrowseElementGetDefaultGateway(CBrowseElement* s)
 	{
-		return (uint)MELDARIA.WPFHelper.IPHelper.GetValueOfIPAddress(Module1.SettingInfoRootGet((m*) *(int*) s).DefaultGW);
+		return (uint)MELDARIA.WPFHelper.IPHelper.GetValueOfIPAddress(Module1.SettingInfoRootGet((SettingInfoRoot*) *(int*) s).DefaultGW);
 	}
 	internal static unsafe uint BrowseElementGetNICAddress(CBrowseElement* s)
 	{
-		return (uint)MELDARIA.WPFHelper.IPHelper.GetValueOfIPAddress(Module1.SettingInfoRootGet((m*) *(int*) s).NICAddress);
+		return (uint)MELDARIA.WPFHelper.IPHelper.GetValueOfIPAddress(Module1.SettingInfoRootGet((SettingInfoRoot*) *(int*) s).NICAddress);
 	}
 	internal static unsafe uint BrowseElementGetNICSubnetMask(CBrowseElement* s)
 	{
-		return (uint)MELDARIA.WPFHelper.IPHelper.GetValueOfIPAddress(Module1.SettingInfoRootGet((m*) *(int*) s).NICIPv4Mask);
+		return (uint)MELDARIA.WPFHelper.IPHelper.GetValueOfIPAddress(Module1.SettingInfoRootGet((SettingInfoRoot*) *(int*) s).NICIPv4Mask);
 	}
 	internal static unsafe void BrowseElementSetIPSetting(CBrowseElement* s,
 		uint
@@ -146,7 +146,7 @@ internal partial class Module1 {
 	{
 		// The subnet mask and gateway are written with the same swap, so all three properties of
 		// the shared info object change together.
-		TCPIPSettingInfo info = Module1.SettingInfoRootGet((m*) *(int*) s);
+		TCPIPSettingInfo info = Module1.SettingInfoRootGet((SettingInfoRoot*) *(int*) s);
 		long gatewayValue;
 		long maskValue;
 		// Each uint arrives with the first octet in its high byte, as the getters return it, so it
@@ -161,40 +161,40 @@ internal partial class Module1 {
 	}
 	internal static unsafe uint BrowseElementGetCPUFirmVersion(CBrowseElement* s)
 	{
-		return Module1.SettingInfoRootGet((m*) *(int*) s).CPUFirmVersionNo;
+		return Module1.SettingInfoRootGet((SettingInfoRoot*) *(int*) s).CPUFirmVersionNo;
 	}
 	internal static unsafe void BrowseElementSetCPUFirmVersion(CBrowseElement* s,
 		uint
 		nVersion)
 	{
-		Module1.SettingInfoRootGet((m*) *(int*) s).CPUFirmVersionNo = nVersion;
+		Module1.SettingInfoRootGet((SettingInfoRoot*) *(int*) s).CPUFirmVersionNo = nVersion;
 	}
 	internal static unsafe void BrowseElementSetDSPFirmVersion(CBrowseElement* s,
 		uint
 		nVersion)
 	{
-		Module1.SettingInfoRootGet((m*) *(int*) s).DSPFirmVersionNo = nVersion;
+		Module1.SettingInfoRootGet((SettingInfoRoot*) *(int*) s).DSPFirmVersionNo = nVersion;
 	}
 	internal static unsafe ulong BrowseElementGetMACAddress(CBrowseElement* s)
 	{
-		return Module1.SettingInfoRootGet((m*) *(int*) s).MACAddress;
+		return Module1.SettingInfoRootGet((SettingInfoRoot*) *(int*) s).MACAddress;
 	}
 	internal static unsafe void BrowseElementSetMACAddress(CBrowseElement* s,
 		ulong nMACAddress)
 	{
-		Module1.SettingInfoRootGet((m*) *(int*) s).MACAddress = (ulong) nMACAddress;
+		Module1.SettingInfoRootGet((SettingInfoRoot*) *(int*) s).MACAddress = (ulong) nMACAddress;
 	}
 	internal static unsafe uint BrowseElementGetDeviceID(CBrowseElement* s)
 	{
 		// UnitID is an int, so negative IDs show up as large unsigned values and come back
 		// unchanged through the setter.
-		return unchecked((uint) Module1.SettingInfoRootGet((m*) *(int*) s).UnitID);
+		return unchecked((uint) Module1.SettingInfoRootGet((SettingInfoRoot*) *(int*) s).UnitID);
 	}
 	internal static unsafe void BrowseElementSetDeviceID(CBrowseElement* s,
 		uint
 		nDeviceID)
 	{
-		Module1.SettingInfoRootGet((m*) *(int*) s).UnitID = unchecked((int) nDeviceID);
+		Module1.SettingInfoRootGet((SettingInfoRoot*) *(int*) s).UnitID = unchecked((int) nDeviceID);
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool BrowseElementIsMACAddress(CBrowseElement* s,
@@ -231,12 +231,12 @@ internal partial class Module1 {
 		[MarshalAs(UnmanagedType.U1)]
 		bool bWideArea)
 	{
-		Module1.SettingInfoRootGet((m*) *(int*) s).IsWideArea = (bool) bWideArea;
+		Module1.SettingInfoRootGet((SettingInfoRoot*) *(int*) s).IsWideArea = (bool) bWideArea;
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool BrowseElementIsWideArea(CBrowseElement* s)
 	{
-		return Module1.SettingInfoRootGet((m*) *(int*) s).IsWideArea;
+		return Module1.SettingInfoRootGet((SettingInfoRoot*) *(int*) s).IsWideArea;
 	}
 	internal static unsafe int BrowseElementGetError(CBrowseElement* s)
 	{
@@ -249,12 +249,12 @@ internal partial class Module1 {
 	{
 		*(int*)((IntPtr) s + 4) = (int) error;
 	}
-	internal static unsafe void TypedPtrListDestruct(k*
+	internal static unsafe void TypedPtrListDestruct(CBrowseElementPtrList*
 		s)
 	{
 		PtrListDestruct((CPtrList*) s);
 	}
-	internal static unsafe void TypedPtrListDestruct(l*
+	internal static unsafe void TypedPtrListDestruct(CTypedPtrList*
 		s)
 	{
 		PtrListDestruct((CPtrList*) s);
@@ -268,14 +268,14 @@ internal partial class Module1 {
 		// stay with whoever owns them.
 		if ((int) *(byte*)((IntPtr) s + 28) == 1)
 		{
-			CBrowseElement* cBrowseElement = null;
+			CBrowseElement* element = null;
 			while (*(int*) scan != 0)
 			{
-				cBrowseElement = (CBrowseElement*) Module1.PtrListRemoveHead((CPtrList*) s);
-				if (cBrowseElement != null)
+				element = (CBrowseElement*) Module1.PtrListRemoveHead((CPtrList*) s);
+				if (element != null)
 				{
-					Module1.BrowseElementDestruct(cBrowseElement);
-					Module1.delete(cBrowseElement);
+					Module1.BrowseElementDestruct(element);
+					Module1.delete(element);
 				}
 			}
 		}
@@ -295,15 +295,15 @@ internal partial class Module1 {
 		// mixed or leaked. The source ends up empty, and each pointer changes lists without being
 		// copied.
 		Module1.BrowseElementListRemoveAll(s);
-		CBrowseElement* cBrowseElement = null;
+		CBrowseElement* element = null;
 		CBrowseElementList* scan = (CBrowseElementList*)((IntPtr) source + 12);
 		while (*(int*) scan != 0)
 		{
-			cBrowseElement = (CBrowseElement*) Module1.PtrListRemoveHead((CPtrList*) source);
-			Module1.PtrListAddTail((CPtrList*) s, cBrowseElement);
+			element = (CBrowseElement*) Module1.PtrListRemoveHead((CPtrList*) source);
+			Module1.PtrListAddTail((CPtrList*) s, element);
 		}
 	}
-	internal static unsafe __POSITION* BrowseElementListAddTail(k* s,
+	internal static unsafe __POSITION* BrowseElementListAddTail(CBrowseElementPtrList* s,
 		CBrowseElement*
 		newElement)
 	{
@@ -311,11 +311,11 @@ internal partial class Module1 {
 	}
 	internal static unsafe void DeleteSettingInfoRef(void** pref)
 	{
-		m* root;
+		SettingInfoRoot* root;
 		uint address = (uint)(*(int*) pref);
 		if (address != 0u)
 		{
-			root = (m*) address;
+			root = (SettingInfoRoot*) address;
 			Module1.SettingInfoRootFree(root);
 			Module1.delete(root);
 			*(int*) pref = (int) 0u;
@@ -324,11 +324,11 @@ internal partial class Module1 {
 	internal static unsafe TCPIPSettingInfo GetSettingInfo(void*
 		pref)
 	{
-		return Module1.SettingInfoRootGet((m*) pref);
+		return Module1.SettingInfoRootGet((SettingInfoRoot*) pref);
 	}
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal static unsafe void SettingInfoRootFree(m* s)
+	internal static unsafe void SettingInfoRootFree(SettingInfoRoot* s)
 	{
 		IntPtr address = new IntPtr(*(int*) s);
 		GCHandle handle = (GCHandle) address;
@@ -338,7 +338,7 @@ internal partial class Module1 {
 		*(int*) s = (int) 0u;
 	}
 	[SecuritySafeCritical]
-	internal static unsafe TCPIPSettingInfo SettingInfoRootGet(m* s)
+	internal static unsafe TCPIPSettingInfo SettingInfoRootGet(SettingInfoRoot* s)
 	{
 		IntPtr address = new IntPtr(*(int*) s);
 		GCHandle handle = (GCHandle) address;
@@ -370,7 +370,7 @@ internal partial class Module1 {
 		if (manager != 0u)
 		{
 			// Only the offset-12 manager is disconnected here.
-			Module1.EditManagerRootGet((ai*) manager).Disconnect(true);
+			Module1.EditManagerRootGet((EditManagerRoot*) manager).Disconnect(true);
 		}
 	}
 	internal static unsafe void DataEditManagerQueryRemoteInfo(CDataEditManager* s,
@@ -384,7 +384,7 @@ internal partial class Module1 {
 			CDataControlListener dataControlListener = new CDataControlListener(listener);
 			Action<int> resultEditStatus = dataControlListener.ResultEditStatus;
 			Action<int> resultPresetNo = dataControlListener.ResultPresetNo;
-			Module1.EditManagerRootGet((ai*) *(int*)((IntPtr) s + 8)).QueryRemoteInfo(resultEditStatus, resultPresetNo);
+			Module1.EditManagerRootGet((EditManagerRoot*) *(int*)((IntPtr) s + 8)).QueryRemoteInfo(resultEditStatus, resultPresetNo);
 		}
 	}
 	internal static unsafe void DataEditManagerQueryEditStatus(CDataEditManager* s,
@@ -395,7 +395,7 @@ internal partial class Module1 {
 		{
 			CDataControlListener dataControlListener = new CDataControlListener(listener);
 			Action<int> useraction = dataControlListener.ResultEditStatus;
-			Module1.EditManagerRootGet((ai*) *(int*)((IntPtr) s + 8)).QueryEditStatus(useraction);
+			Module1.EditManagerRootGet((EditManagerRoot*) *(int*)((IntPtr) s + 8)).QueryEditStatus(useraction);
 		}
 	}
 	internal static unsafe void DataEditManagerQueryPresetNo(CDataEditManager* s,
@@ -406,7 +406,7 @@ internal partial class Module1 {
 		{
 			CDataControlListener dataControlListener = new CDataControlListener(listener);
 			Action<int> useraction = dataControlListener.ResultPresetNo;
-			Module1.EditManagerRootGet((ai*) *(int*)((IntPtr) s + 8)).QueryPresetNo(useraction);
+			Module1.EditManagerRootGet((EditManagerRoot*) *(int*)((IntPtr) s + 8)).QueryPresetNo(useraction);
 		}
 	}
 	internal static unsafe void DataEditManagerQueryRemoteInfo2(CDataEditManager* s,
@@ -435,7 +435,7 @@ internal partial class Module1 {
 			// through CreateData when it builds the request.
 			CPresetNoSource presetNoSource = new CPresetNoSource(presetNo);
 			Func<int, byte[]> createData = presetNoSource.CreateData;
-			Module1.EditManagerRootGet((ai*) manager).UpdatePresetNo(createData);
+			Module1.EditManagerRootGet((EditManagerRoot*) manager).UpdatePresetNo(createData);
 		}
 	}
 	internal static unsafe void DataEditManagerUpdateCompareTarget(CDataEditManager* s,
@@ -447,7 +447,7 @@ internal partial class Module1 {
 		{
 			CPresetNoSource presetNoSource = new CPresetNoSource(compareTarget);
 			Func<int, byte[]> createData = presetNoSource.CreateData;
-			Module1.EditManagerRootGet((ai*) manager).UpdateCompareTarget(createData);
+			Module1.EditManagerRootGet((EditManagerRoot*) manager).UpdateCompareTarget(createData);
 		}
 	}
 	internal static unsafe void DataEditManagerExecuteStore(CDataEditManager* s,
@@ -465,7 +465,7 @@ internal partial class Module1 {
 			// source.
 			CDataStoreSource dataStoreSource = new CDataStoreSource(presetNo, highDateTime, lowDateTime);
 			Func<int, byte[]> createData = dataStoreSource.CreateData;
-			Module1.EditManagerRootGet((ai*) manager).ExecuteStore(createData);
+			Module1.EditManagerRootGet((EditManagerRoot*) manager).ExecuteStore(createData);
 		}
 	}
 	internal static unsafe void DataEditManagerUpdateMuteAll(CDataEditManager* s,
@@ -477,7 +477,7 @@ internal partial class Module1 {
 		{
 			CMuteAllSource muteAllSource = new CMuteAllSource(mutedAll);
 			Func<int, byte[]> createData = muteAllSource.CreateData;
-			Module1.EditManagerRootGet((ai*) manager).UpdateMuteAll(createData);
+			Module1.EditManagerRootGet((EditManagerRoot*) manager).UpdateMuteAll(createData);
 		}
 	}
 	internal static unsafe void DataEditManagerUpdateFrontMute(CDataEditManager* s,
@@ -489,7 +489,7 @@ internal partial class Module1 {
 		{
 			CFrontMuteSource frontMuteSource = new CFrontMuteSource(frontMute);
 			Func<int, byte[]> createData = frontMuteSource.CreateData;
-			Module1.EditManagerRootGet((ai*) manager).UpdateFrontMute(createData);
+			Module1.EditManagerRootGet((EditManagerRoot*) manager).UpdateFrontMute(createData);
 		}
 	}
 	internal static unsafe void DataEditManagerUpdateFrontLock(CDataEditManager* s,
@@ -501,7 +501,7 @@ internal partial class Module1 {
 		{
 			CFrontLockSource frontLockSource = new CFrontLockSource(locked);
 			Func<int, byte[]> createData = frontLockSource.CreateData;
-			Module1.EditManagerRootGet((ai*) manager).UpdateFrontLock(createData);
+			Module1.EditManagerRootGet((EditManagerRoot*) manager).UpdateFrontLock(createData);
 		}
 	}
 	internal static unsafe void DataEditManagerQueryTimeStamp(CDataEditManager* s,
@@ -514,7 +514,7 @@ internal partial class Module1 {
 		{
 			CDataSyncSource syncSource = new CDataSyncSource(dataSyncSource);
 			Action<int, ulong, uint, int> resultTimeStamp = syncSource.ResultTimeStamp;
-			Module1.EditManagerRootGet((ai*) *(int*)((IntPtr) s + 12)).QueryTimeStamp(areaNo, resultTimeStamp);
+			Module1.EditManagerRootGet((EditManagerRoot*) *(int*)((IntPtr) s + 12)).QueryTimeStamp(areaNo, resultTimeStamp);
 		}
 	}
 	internal static unsafe void DataEditManagerDownloadStoredData(CDataEditManager* s,
@@ -529,7 +529,7 @@ internal partial class Module1 {
 		{
 			CDataSyncSource syncSource = new CDataSyncSource(dataSyncSource);
 			Action<int, byte[], int> readyForStoredData = syncSource.ReadyForStoredData;
-			Module1.EditManagerRootGet((ai*) *(int*)((IntPtr) s + 12)).DownloadStoredData(areaNo, readyForStoredData, isFinal);
+			Module1.EditManagerRootGet((EditManagerRoot*) *(int*)((IntPtr) s + 12)).DownloadStoredData(areaNo, readyForStoredData, isFinal);
 		}
 	}
 	internal static unsafe void DataEditManagerUploadStoredData(CDataEditManager* s,
@@ -557,7 +557,7 @@ internal partial class Module1 {
 		{
 			CDataSyncSource syncSource = new CDataSyncSource(dataSyncSource);
 			Action wroteStoredData = syncSource.WroteStoredData;
-			Module1.EditManagerRootGet((ai*) *(int*)((IntPtr) s + 12)).CommitStoredData(wroteStoredData);
+			Module1.EditManagerRootGet((EditManagerRoot*) *(int*)((IntPtr) s + 12)).CommitStoredData(wroteStoredData);
 		}
 	}
 	internal static unsafe void DataEditManagerQueryParam(CDataEditManager* s,
@@ -573,7 +573,7 @@ internal partial class Module1 {
 			CDataEditSource editSource = new CDataEditSource(dataEditSource);
 			Func<int, byte[]> createQueryData = editSource.CreateQueryData;
 			Action<int, byte[]> resultQueryData = editSource.ResultQueryData;
-			Module1.EditManagerRootGet((ai*) *(int*)((IntPtr) s + 4)).QueryParam(pmOrder, address, createQueryData, resultQueryData);
+			Module1.EditManagerRootGet((EditManagerRoot*) *(int*)((IntPtr) s + 4)).QueryParam(pmOrder, address, createQueryData, resultQueryData);
 		}
 	}
 	internal static unsafe void DataEditManagerUpdateParam(CDataEditManager* s,
@@ -589,7 +589,7 @@ internal partial class Module1 {
 			CDataEditSource editSource = new CDataEditSource(dataEditSource);
 			Func<int, byte[]> createUpdateData = editSource.CreateUpdateData;
 			Action<int> resultSendData = editSource.ResultSendData;
-			Module1.EditManagerRootGet((ai*) *(int*)((IntPtr) s + 4)).UpdateParam(pmOrder, address, createUpdateData, resultSendData);
+			Module1.EditManagerRootGet((EditManagerRoot*) *(int*)((IntPtr) s + 4)).UpdateParam(pmOrder, address, createUpdateData, resultSendData);
 		}
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -605,16 +605,16 @@ internal partial class Module1 {
 		}
 		// The manager is read through the edit-manager root and then treated as a DataCommManager
 		// to read its Connected flag.
-		DataCommManager dataCommManager = (DataCommManager) Module1.EditManagerRootGet((ai*) manager);
+		DataCommManager dataCommManager = (DataCommManager) Module1.EditManagerRootGet((EditManagerRoot*) manager);
 		bool result = dataCommManager.Connected == expected;
 		return (bool) result;
 	}
 	internal static unsafe void CreateDataEditManagerRef(void** pref)
 	{
-		ai* result;
+		EditManagerRoot* result;
 		// The root is a single 4-byte cell that holds a GCHandle. The try/finally frees the cell
 		// if construction throws, and a failed allocation leaves the result null.
-		ai* ptr = (ai*) Module1.@new((uint) 4);
+		EditManagerRoot* ptr = (EditManagerRoot*) Module1.@new((uint) 4);
 		bool constructed = false;
 		try
 		{
@@ -642,13 +642,13 @@ internal partial class Module1 {
 	}
 	internal static unsafe void DeleteDataEditManagerRef(void** pref)
 	{
-		ai* root;
+		EditManagerRoot* root;
 		uint address = (uint)(*(int*) pref);
 		// Zero means the reference is empty and is left as it is. Otherwise the handle is freed
 		// before its cell is deleted, and the reference is cleared so a repeat call does nothing.
 		if (address != 0u)
 		{
-			root = (ai*) address;
+			root = (EditManagerRoot*) address;
 			Module1.EditManagerRootFree(root);
 			Module1.delete(root);
 			*(int*) pref = (int) 0u;
@@ -657,11 +657,11 @@ internal partial class Module1 {
 	internal static unsafe DataEditManager GetDataEditManager(void*
 		pref)
 	{
-		return Module1.EditManagerRootGet((ai*) pref);
+		return Module1.EditManagerRootGet((EditManagerRoot*) pref);
 	}
 	[SecuritySafeCritical]
 	[DebuggerStepThrough]
-	internal static unsafe ai* EditManagerRootConstruct(ai* s)
+	internal static unsafe EditManagerRoot* EditManagerRootConstruct(EditManagerRoot* s)
 	{
 		// The handle is allocated with no target, and the Set function fills it in later. A normal
 		// handle keeps the target alive for as long as native code holds the cell.
@@ -671,7 +671,7 @@ internal partial class Module1 {
 	}
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal static unsafe void EditManagerRootFree(ai* s)
+	internal static unsafe void EditManagerRootFree(EditManagerRoot* s)
 	{
 		IntPtr address = new IntPtr(*(int*) s);
 		GCHandle handle = (GCHandle) address;
@@ -682,7 +682,7 @@ internal partial class Module1 {
 	}
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal static unsafe ai* EditManagerRootSet(ai* s,
+	internal static unsafe EditManagerRoot* EditManagerRootSet(EditManagerRoot* s,
 		DataEditManager
 		t)
 	{
@@ -692,7 +692,7 @@ internal partial class Module1 {
 		return s;
 	}
 	[SecuritySafeCritical]
-	internal static unsafe DataEditManager EditManagerRootGet(ai* s)
+	internal static unsafe DataEditManager EditManagerRootGet(EditManagerRoot* s)
 	{
 		IntPtr address = new IntPtr(*(int*) s);
 		GCHandle handle = (GCHandle) address;
@@ -711,7 +711,7 @@ internal partial class Module1 {
 		if (manager != 0u)
 		{
 			*(int*)((IntPtr) s + 12) = (int) 0u;
-			Module1.StatusManagerRootGet((ar*) manager).Disconnect(true);
+			Module1.StatusManagerRootGet((StatusManagerRoot*) manager).Disconnect(true);
 		}
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -723,14 +723,14 @@ internal partial class Module1 {
 		{
 			return false;
 		}
-		DataCommManager dataCommManager = (DataCommManager) Module1.StatusManagerRootGet((ar*) manager);
+		DataCommManager dataCommManager = (DataCommManager) Module1.StatusManagerRootGet((StatusManagerRoot*) manager);
 		bool result = dataCommManager.Connected == expected;
 		return (bool) result;
 	}
 	internal static unsafe void CreateDataStatusManagerRef(void** pref)
 	{
-		ar* result;
-		ar* ptr = (ar*) Module1.@new((uint) 4);
+		StatusManagerRoot* result;
+		StatusManagerRoot* ptr = (StatusManagerRoot*) Module1.@new((uint) 4);
 		bool constructed = false;
 		try
 		{
@@ -756,11 +756,11 @@ internal partial class Module1 {
 	}
 	internal static unsafe void DeleteDataStatusManagerRef(void** pref)
 	{
-		ar* root;
+		StatusManagerRoot* root;
 		uint address = (uint)(*(int*) pref);
 		if (address != 0u)
 		{
-			root = (ar*) address;
+			root = (StatusManagerRoot*) address;
 			Module1.StatusManagerRootFree(root);
 			Module1.delete(root);
 			*(int*) pref = (int) 0u;
@@ -768,7 +768,7 @@ internal partial class Module1 {
 	}
 	[SecuritySafeCritical]
 	[DebuggerStepThrough]
-	internal static unsafe ar* StatusManagerRootConstruct(ar* s)
+	internal static unsafe StatusManagerRoot* StatusManagerRootConstruct(StatusManagerRoot* s)
 	{
 		IntPtr handle = (IntPtr) GCHandle.Alloc(null);
 		*(int*) s = (int) handle;
@@ -776,7 +776,7 @@ internal partial class Module1 {
 	}
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal static unsafe void StatusManagerRootFree(ar* s)
+	internal static unsafe void StatusManagerRootFree(StatusManagerRoot* s)
 	{
 		IntPtr address = new IntPtr(*(int*) s);
 		GCHandle handle = (GCHandle) address;
@@ -785,7 +785,7 @@ internal partial class Module1 {
 	}
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal static unsafe ar* StatusManagerRootSet(ar* s,
+	internal static unsafe StatusManagerRoot* StatusManagerRootSet(StatusManagerRoot* s,
 		DataStatusManager
 		t)
 	{
@@ -795,7 +795,7 @@ internal partial class Module1 {
 		return s;
 	}
 	[SecuritySafeCritical]
-	internal static unsafe DataStatusManager StatusManagerRootGet(ar* s)
+	internal static unsafe DataStatusManager StatusManagerRootGet(StatusManagerRoot* s)
 	{
 		IntPtr address = new IntPtr(*(int*) s);
 		GCHandle handle = (GCHandle) address;
@@ -816,7 +816,7 @@ internal partial class Module1 {
 		{
 			// The search callback is dropped before the handle is freed, so the notifier that
 			// points back at this struct stops being reachable from the setting.
-			Module1.SettingRootGet((au*) address).m_dlgResultSearch = null;
+			Module1.SettingRootGet((SettingRoot*) address).m_dlgResultSearch = null;
 			Module1.DeleteTCPIPSettingRef((void**) ptr);
 		}
 	}
@@ -829,26 +829,26 @@ internal partial class Module1 {
 		observer)
 	{
 		*(int*) s = (int) observer;
-		TCPIPSetting tCPIPSetting = Module1.SettingRootGet((au*) *(int*)((IntPtr) s + 4));
+		TCPIPSetting setting = Module1.SettingRootGet((SettingRoot*) *(int*)((IntPtr) s + 4));
 		// The callback is bound only once. Later searches reuse the same notifier, which is why
 		// the observer is refreshed through the struct instead.
-		if (tCPIPSetting.m_dlgResultSearch == null)
+		if (setting.m_dlgResultSearch == null)
 		{
-			CTCPIPSettingNotifier cTCPIPSettingNotifier = new CTCPIPSettingNotifier(s);
-			tCPIPSetting.m_dlgResultSearch = cTCPIPSettingNotifier.DoResultSearch;
+			CTCPIPSettingNotifier notifier = new CTCPIPSettingNotifier(s);
+			setting.m_dlgResultSearch = notifier.DoResultSearch;
 		}
 		// bAsync is passed straight through, and results are delivered through m_dlgResultSearch.
-		tCPIPSetting.BeginSearch(nNICIndex, bAsync);
+		setting.BeginSearch(nNICIndex, bAsync);
 	}
 	internal static unsafe void TCPIPSettingGetAllElements(CTCPIPSetting* s,
 		CBrowseElementList*
 		lstAll)
 	{
-		TCPIPSetting tCPIPSetting = Module1.SettingRootGet((au*) *(int*)((IntPtr) s + 4));
+		TCPIPSetting setting = Module1.SettingRootGet((SettingRoot*) *(int*)((IntPtr) s + 4));
 		// The output list is emptied before it is refilled, and any elements it owns are freed.
 		// This makes each call a snapshot, not an append.
 		Module1.BrowseElementListRemoveAll(lstAll);
-		using (IEnumerator<TCPIPSettingInfo> enumerator = tCPIPSetting.AllInfoEnumeration().GetEnumerator())
+		using (IEnumerator<TCPIPSettingInfo> enumerator = setting.AllInfoEnumeration().GetEnumerator())
 		{
 			TCPIPSettingInfo current;
 			while (enumerator.MoveNext())
@@ -856,7 +856,7 @@ internal partial class Module1 {
 				current = enumerator.Current;
 				// Each info is wrapped in a new native element. Whether the list frees those
 				// elements later depends on the list's ownership flag.
-				Module1.BrowseElementListAddTail((k*) lstAll, Module1.nt(current));
+				Module1.BrowseElementListAddTail((CBrowseElementPtrList*) lstAll, Module1.NewBrowseElement(current));
 			}
 		}
 	}
@@ -864,15 +864,15 @@ internal partial class Module1 {
 		CBrowseElementList*
 		lstAvailable)
 	{
-		TCPIPSetting tCPIPSetting = Module1.SettingRootGet((au*) *(int*)((IntPtr) s + 4));
+		TCPIPSetting setting = Module1.SettingRootGet((SettingRoot*) *(int*)((IntPtr) s + 4));
 		Module1.BrowseElementListRemoveAll(lstAvailable);
-		using (IEnumerator<TCPIPSettingInfo> enumerator = tCPIPSetting.ValidInfoEnumeration().GetEnumerator())
+		using (IEnumerator<TCPIPSettingInfo> enumerator = setting.ValidInfoEnumeration().GetEnumerator())
 		{
 			TCPIPSettingInfo current;
 			while (enumerator.MoveNext())
 			{
 				current = enumerator.Current;
-				Module1.BrowseElementListAddTail((k*) lstAvailable, Module1.nt(current));
+				Module1.BrowseElementListAddTail((CBrowseElementPtrList*) lstAvailable, Module1.NewBrowseElement(current));
 			}
 		}
 	}
@@ -880,15 +880,15 @@ internal partial class Module1 {
 		CBrowseElementList*
 		lstOtherArea)
 	{
-		TCPIPSetting tCPIPSetting = Module1.SettingRootGet((au*) *(int*)((IntPtr) s + 4));
+		TCPIPSetting setting = Module1.SettingRootGet((SettingRoot*) *(int*)((IntPtr) s + 4));
 		Module1.BrowseElementListRemoveAll(lstOtherArea);
-		using (IEnumerator<TCPIPSettingInfo> enumerator = tCPIPSetting.OtherAreaInfoEnumeration().GetEnumerator())
+		using (IEnumerator<TCPIPSettingInfo> enumerator = setting.OtherAreaInfoEnumeration().GetEnumerator())
 		{
 			TCPIPSettingInfo current;
 			while (enumerator.MoveNext())
 			{
 				current = enumerator.Current;
-				Module1.BrowseElementListAddTail((k*) lstOtherArea, Module1.nt(current));
+				Module1.BrowseElementListAddTail((CBrowseElementPtrList*) lstOtherArea, Module1.NewBrowseElement(current));
 			}
 		}
 	}
@@ -896,15 +896,15 @@ internal partial class Module1 {
 		CBrowseElementList*
 		lstIPConflict)
 	{
-		TCPIPSetting tCPIPSetting = Module1.SettingRootGet((au*) *(int*)((IntPtr) s + 4));
+		TCPIPSetting setting = Module1.SettingRootGet((SettingRoot*) *(int*)((IntPtr) s + 4));
 		Module1.BrowseElementListRemoveAll(lstIPConflict);
-		using (IEnumerator<TCPIPSettingInfo> enumerator = tCPIPSetting.IPConflictInfoEnumeration().GetEnumerator())
+		using (IEnumerator<TCPIPSettingInfo> enumerator = setting.IPConflictInfoEnumeration().GetEnumerator())
 		{
 			TCPIPSettingInfo current;
 			while (enumerator.MoveNext())
 			{
 				current = enumerator.Current;
-				Module1.BrowseElementListAddTail((k*) lstIPConflict, Module1.nt(current));
+				Module1.BrowseElementListAddTail((CBrowseElementPtrList*) lstIPConflict, Module1.NewBrowseElement(current));
 			}
 		}
 	}
@@ -915,15 +915,15 @@ internal partial class Module1 {
 		observer)
 	{
 		*(int*) s = (int) observer;
-		TCPIPSetting tCPIPSetting = Module1.SettingRootGet((au*) *(int*)((IntPtr) s + 4));
+		TCPIPSetting setting = Module1.SettingRootGet((SettingRoot*) *(int*)((IntPtr) s + 4));
 		// As with searching, the remove callback is bound only the first time.
-		if (tCPIPSetting.m_dlgResultRemove == null)
+		if (setting.m_dlgResultRemove == null)
 		{
-			CTCPIPSettingNotifier cTCPIPSettingNotifier = new CTCPIPSettingNotifier(s);
-			tCPIPSetting.m_dlgResultRemove = cTCPIPSettingNotifier.DoResultRemove;
+			CTCPIPSettingNotifier notifier = new CTCPIPSettingNotifier(s);
+			setting.m_dlgResultRemove = notifier.DoResultRemove;
 		}
-		TCPIPSettingInfo info = Module1.SettingInfoRootGet((m*) Module1.BrowseElementGetAdaptee(pElement));
-		tCPIPSetting.Remove(info);
+		TCPIPSettingInfo info = Module1.SettingInfoRootGet((SettingInfoRoot*) Module1.BrowseElementGetAdaptee(pElement));
+		setting.Remove(info);
 	}
 	internal static unsafe void TCPIPSettingModify(CTCPIPSetting* s,
 		CBrowseElement*
@@ -935,21 +935,21 @@ internal partial class Module1 {
 		uint
 		nDefaultGateway)
 	{
-		TCPIPSetting tCPIPSetting = Module1.SettingRootGet((au*) *(int*)((IntPtr) s + 4));
+		TCPIPSetting setting = Module1.SettingRootGet((SettingRoot*) *(int*)((IntPtr) s + 4));
 		TCPIPSettingInfo info = Module1.GetSettingInfo(Module1.BrowseElementGetAdaptee(pElement));
 		// The old host address has to be captured before the element is overwritten, because
 		// Modify needs both the updated info and the address it had before.
 		IPAddress previousAddress = info.HostAddress;
 		// This writes through to the same TCPIPSettingInfo object that is passed to Modify below.
 		Module1.BrowseElementSetIPSetting(pElement, nIPAddress, nSubnetMask, nDefaultGateway);
-		tCPIPSetting.Modify(info, previousAddress);
+		setting.Modify(info, previousAddress);
 	}
 	internal static unsafe void TCPIPSettingCommit(CTCPIPSetting* s,
 		IObserverTCPIPSetting*
 		observer)
 	{
 		*(int*) s = (int) observer;
-		Module1.SettingRootGet((au*) *(int*)((IntPtr) s + 4)).Commit();
+		Module1.SettingRootGet((SettingRoot*) *(int*)((IntPtr) s + 4)).Commit();
 	}
 	internal static unsafe void TCPIPSettingStartTest(CTCPIPSetting* s,
 		ulong
@@ -957,12 +957,12 @@ internal partial class Module1 {
 	{
 		// The 64-bit MAC value is split into its upper and lower 32 bits. For example,
 		// 0x0000AABBCCDDEEFF gives a high word of 0x0000AABB and a low word of 0xCCDDEEFF.
-		Module1.SettingRootGet((au*) *(int*)((IntPtr) s + 4)).StartTest(unchecked((uint)(mACAddress >> 32)), unchecked((uint) mACAddress));
+		Module1.SettingRootGet((SettingRoot*) *(int*)((IntPtr) s + 4)).StartTest(unchecked((uint)(mACAddress >> 32)), unchecked((uint) mACAddress));
 	}
 	internal static unsafe void CreateTCPIPSettingRef(void** pref)
 	{
-		au* result;
-		au* ptr = (au*) Module1.@new((uint) 4);
+		SettingRoot* result;
+		SettingRoot* ptr = (SettingRoot*) Module1.@new((uint) 4);
 		bool constructed = false;
 		try
 		{
@@ -988,11 +988,11 @@ internal partial class Module1 {
 	}
 	internal static unsafe void DeleteTCPIPSettingRef(void** pref)
 	{
-		au* root;
+		SettingRoot* root;
 		uint address = (uint)(*(int*) pref);
 		if (address != 0u)
 		{
-			root = (au*) address;
+			root = (SettingRoot*) address;
 			Module1.SettingRootFree(root);
 			Module1.delete(root);
 			*(int*) pref = (int) 0u;
@@ -1003,8 +1003,8 @@ internal partial class Module1 {
 		void**
 		pref)
 	{
-		m* result;
-		m* ptr = (m*) Module1.@new((uint) 4);
+		SettingInfoRoot* result;
+		SettingInfoRoot* ptr = (SettingInfoRoot*) Module1.@new((uint) 4);
 		bool constructed = false;
 		try
 		{
@@ -1030,7 +1030,7 @@ internal partial class Module1 {
 	}
 	[SecuritySafeCritical]
 	[DebuggerStepThrough]
-	internal static unsafe au* SettingRootConstruct(au* s)
+	internal static unsafe SettingRoot* SettingRootConstruct(SettingRoot* s)
 	{
 		IntPtr handle = (IntPtr) GCHandle.Alloc(null);
 		*(int*) s = (int) handle;
@@ -1038,7 +1038,7 @@ internal partial class Module1 {
 	}
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal static unsafe void SettingRootFree(au* s)
+	internal static unsafe void SettingRootFree(SettingRoot* s)
 	{
 		IntPtr address = new IntPtr(*(int*) s);
 		GCHandle handle = (GCHandle) address;
@@ -1047,7 +1047,7 @@ internal partial class Module1 {
 	}
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal static unsafe au* SettingRootSet(au* s,
+	internal static unsafe SettingRoot* SettingRootSet(SettingRoot* s,
 		TCPIPSetting
 		t)
 	{
@@ -1057,7 +1057,7 @@ internal partial class Module1 {
 		return s;
 	}
 	[SecuritySafeCritical]
-	internal static unsafe TCPIPSetting SettingRootGet(au*
+	internal static unsafe TCPIPSetting SettingRootGet(SettingRoot*
 		s)
 	{
 		IntPtr address = new IntPtr(*(int*) s);
@@ -1066,7 +1066,7 @@ internal partial class Module1 {
 	}
 	[SecuritySafeCritical]
 	[DebuggerStepThrough]
-	internal static unsafe m* SettingInfoRootConstruct(m* s)
+	internal static unsafe SettingInfoRoot* SettingInfoRootConstruct(SettingInfoRoot* s)
 	{
 		// This is the same empty-handle pattern as the other roots. SettingInfoRootSet must run
 		// before any Get or Free on this cell.
@@ -1076,7 +1076,7 @@ internal partial class Module1 {
 	}
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal static unsafe m* SettingInfoRootSet(m* s,
+	internal static unsafe SettingInfoRoot* SettingInfoRootSet(SettingInfoRoot* s,
 		TCPIPSettingInfo
 		t)
 	{

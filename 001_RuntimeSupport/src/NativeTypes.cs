@@ -58,13 +58,13 @@ internal struct CPtrList
 }
 
 /// <summary>The typed list of CBrowseElement pointers (a CPtrList).</summary>
-internal struct k
+internal struct CBrowseElementPtrList
 {
     public CPtrList list;
 }
 
 /// <summary>A typed pointer list (a CPtrList).</summary>
-internal struct l
+internal struct CTypedPtrList
 {
     public CPtrList list;
 }
@@ -72,7 +72,7 @@ internal struct l
 /// <summary>The typed list plus, at offset 28, whether it owns (destroys) its elements.</summary>
 internal struct CBrowseElementList
 {
-    public k list;
+    public CBrowseElementPtrList list;
     public byte ownsElements;
 }
 
@@ -97,25 +97,25 @@ internal unsafe struct FRONT_MUTE
 }
 
 /// <summary>GCHandle cell of a TCPIPSettingInfo.</summary>
-internal struct m
+internal struct SettingInfoRoot
 {
     public int handle;
 }
 
 /// <summary>GCHandle cell of a DataEditManager.</summary>
-internal struct ai
+internal struct EditManagerRoot
 {
     public int handle;
 }
 
 /// <summary>GCHandle cell of a DataStatusManager.</summary>
-internal struct ar
+internal struct StatusManagerRoot
 {
     public int handle;
 }
 
 /// <summary>GCHandle cell of a TCPIPSetting.</summary>
-internal struct au
+internal struct SettingRoot
 {
     public int handle;
 }
@@ -123,13 +123,13 @@ internal struct au
 namespace ATL
 {
     /// <summary>A CString: its text pointer.</summary>
-    internal struct j
+    internal struct CStringT
     {
         public int m_pszData;
     }
 
     /// <summary>A CString seen read-only: its text pointer.</summary>
-    internal struct ag
+    internal struct CSimpleStringT
     {
         public int m_pszData;
     }
