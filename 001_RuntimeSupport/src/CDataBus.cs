@@ -349,22 +349,12 @@ internal class CMuteAllSource
     /// </summary>
     private unsafe int CreateMuteAllData(byte* data, int maxLength)
     {
-        int intValue;
-        
         if (maxLength < 1)
         {
             return 0;
         }
-        if (!this.m_mutedAll)
-        {
-            intValue = 0;
-        }
-        else
-        {
-            intValue = 1;
-        }
         
-        *(sbyte*)data = (sbyte)intValue;
+        *(sbyte*)data = (sbyte)(this.m_mutedAll ? 1 : 0);
         return 1;
     }
 }
@@ -381,12 +371,11 @@ internal class CFrontMuteSource
     public unsafe CFrontMuteSource(FRONT_MUTE* frontMute)
     {
         int num;
-        bool[] array = new bool[6];
-        this.m_frontMute = array;
+        this.m_frontMute = new bool[6];
         num = 0;
         do
         {
-            array[num] = *((byte*)frontMute + num) != 0;
+            this.m_frontMute[num] = *((byte*)frontMute + num) != 0;
             num = num + 1;
         }
         while (num < 6);
@@ -403,8 +392,6 @@ internal class CFrontMuteSource
     /// </summary>
     private unsafe int CreateFrontMuteData(byte* data, int maxLength)
     {        
-        bool trueValue = true;
-        
         if (maxLength < 6)
         {
             return 0;
@@ -415,10 +402,8 @@ internal class CFrontMuteSource
         num = 0;
         do
         {
-            int value = ((m_frontMute[num] == trueValue) ? 1 : 0);
-            
-            *(sbyte*)ptr = (sbyte)value;
-            ptr = (byte*)ptr + 1;
+            *(sbyte*)ptr = (sbyte)(m_frontMute[num] ? 1 : 0);
+            ptr = ptr + 1;
             num = num + 1;
         }
         while (num < 6);
@@ -448,15 +433,12 @@ internal class CFrontLockSource
     /// </summary>
     private unsafe int CreateFrontLockData(byte* data, int maxLength)
     {
-        bool trueValue = true;
-        
         if (maxLength < 1)
         {
             return 0;
         }
         
-        int intValue = (m_frontLock == trueValue) ? 1 : 0;
-        *(sbyte *)data = (sbyte)intValue;
+        *(sbyte *)data = (sbyte)(m_frontLock ? 1 : 0);
         return 1;
     }
 }

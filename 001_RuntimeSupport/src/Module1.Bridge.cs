@@ -28,7 +28,7 @@ internal partial class Module1
 	/// </summary>
 	private static IPAddress ToIPAddress(uint nIPAddress)
 	{
-		return new IPAddress(unchecked(IPAddress.HostToNetworkOrder(unchecked((int) nIPAddress)) & 4294967295L));
+		return new IPAddress(unchecked(IPAddress.HostToNetworkOrder(unchecked((int) nIPAddress)) & uint.MaxValue));
 	}
 
 	/// <summary>
@@ -40,8 +40,8 @@ internal partial class Module1
 		*(int*) s = 0;
 		Module1.CreateDataEditManagerRef((void**)((IntPtr) s + 12));
 		DataEditManager manager = Module1.EditManagerRootGet((EditManagerRoot*) *(int*)((IntPtr) s + 12));
-		*(int*)((IntPtr) s + 4) = (int) Module1.EditManagerRootSet(Module1.EditManagerRootConstruct((EditManagerRoot*) Module1.@new((uint) 4)), manager);
-		*(int*)((IntPtr) s + 8) = (int) Module1.EditManagerRootSet(Module1.EditManagerRootConstruct((EditManagerRoot*) Module1.@new((uint) 4)), manager);
+		*(int*)((IntPtr) s + 4) = (int) Module1.EditManagerRootSet(Module1.EditManagerRootConstruct((EditManagerRoot*) Module1.@new(4)), manager);
+		*(int*)((IntPtr) s + 8) = (int) Module1.EditManagerRootSet(Module1.EditManagerRootConstruct((EditManagerRoot*) Module1.@new(4)), manager);
 		return s;
 	}
 

@@ -100,7 +100,7 @@ internal partial class Module1 {
 		adptee)
 	{
 		*(int*) s = (int) adptee;
-		*(int*)((IntPtr) s + 4) = (int) 0u;
+		*(int*)((IntPtr) s + 4) = 0;
 		return s;
 	}
 	internal static unsafe void BrowseElementDestruct(CBrowseElement* s)
@@ -110,7 +110,7 @@ internal partial class Module1 {
 		if (*(int*) s != 0)
 		{
 			DeleteSettingInfoRef((void**) s);
-			*(int*) s = (int) 0u;
+			*(int*) s = 0;
 		}
 	}
 	internal static unsafe void* BrowseElementGetAdaptee(CBrowseElement* s)
@@ -147,17 +147,13 @@ internal partial class Module1 {
 		// The subnet mask and gateway are written with the same swap, so all three properties of
 		// the shared info object change together.
 		TCPIPSettingInfo info = Module1.SettingInfoRootGet((SettingInfoRoot*) *(int*) s);
-		long gatewayValue;
-		long maskValue;
 		// Each uint arrives with the first octet in its high byte, as the getters return it, so it
 		// is byte-swapped and masked to 32 bits for the IPAddress(long) constructor, which reads
 		// the first octet from the low byte. On a little-endian host, 0xC0A8010A becomes
 		// 0x0A01A8C0, which is 192.168.1.10.
-		info.HostAddress = new IPAddress(unchecked(IPAddress.HostToNetworkOrder(unchecked((int) nIPAddress)) & 4294967295L));
-		maskValue = IPAddress.HostToNetworkOrder(unchecked((int) nSubnetMask));
-		info.SubnetMask = new IPAddress(unchecked(maskValue & 4294967295L));
-		gatewayValue = IPAddress.HostToNetworkOrder(unchecked((int) nDefaultGateway));
-		info.DefaultGW = new IPAddress(unchecked(gatewayValue & 4294967295L));
+		info.HostAddress = new IPAddress(unchecked(IPAddress.HostToNetworkOrder(unchecked((int) nIPAddress)) & uint.MaxValue));
+		info.SubnetMask = new IPAddress(unchecked(IPAddress.HostToNetworkOrder(unchecked((int) nSubnetMask)) & uint.MaxValue));
+		info.DefaultGW = new IPAddress(unchecked(IPAddress.HostToNetworkOrder(unchecked((int) nDefaultGateway)) & uint.MaxValue));
 	}
 	internal static unsafe uint BrowseElementGetCPUFirmVersion(CBrowseElement* s)
 	{
@@ -182,7 +178,7 @@ internal partial class Module1 {
 	internal static unsafe void BrowseElementSetMACAddress(CBrowseElement* s,
 		ulong nMACAddress)
 	{
-		Module1.SettingInfoRootGet((SettingInfoRoot*) *(int*) s).MACAddress = (ulong) nMACAddress;
+		Module1.SettingInfoRootGet((SettingInfoRoot*) *(int*) s).MACAddress = nMACAddress;
 	}
 	internal static unsafe uint BrowseElementGetDeviceID(CBrowseElement* s)
 	{
@@ -200,38 +196,20 @@ internal partial class Module1 {
 	internal static unsafe bool BrowseElementIsMACAddress(CBrowseElement* s,
 		ulong nMACAddress)
 	{
-		bool result_;
-		if (Module1.BrowseElementGetMACAddress(s) == nMACAddress)
-		{
-			result_ = true;
-		}
-		else
-		{
-			result_ = false;
-		}
-		return (bool) result_;
+		return Module1.BrowseElementGetMACAddress(s) == nMACAddress;
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool BrowseElementHasMACAddress(CBrowseElement* s)
 	{
-		bool result;
 		// A MAC value with all 48 low bits set counts as no address; any other value, zero
 		// included, counts as present.
-		if (Module1.BrowseElementGetMACAddress(s) != 281474976710655ul)
-		{
-			result = true;
-		}
-		else
-		{
-			result = false;
-		}
-		return (bool) result;
+		return Module1.BrowseElementGetMACAddress(s) != 0xFFFFFFFFFFFFul;
 	}
 	internal static unsafe void BrowseElementSetWideArea(CBrowseElement* s,
 		[MarshalAs(UnmanagedType.U1)]
 		bool bWideArea)
 	{
-		Module1.SettingInfoRootGet((SettingInfoRoot*) *(int*) s).IsWideArea = (bool) bWideArea;
+		Module1.SettingInfoRootGet((SettingInfoRoot*) *(int*) s).IsWideArea = bWideArea;
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool BrowseElementIsWideArea(CBrowseElement* s)
@@ -247,7 +225,7 @@ internal partial class Module1 {
 		int
 		error)
 	{
-		*(int*)((IntPtr) s + 4) = (int) error;
+		*(int*)((IntPtr) s + 4) = error;
 	}
 	internal static unsafe void TypedPtrListDestruct(CBrowseElementPtrList*
 		s)
@@ -266,7 +244,7 @@ internal partial class Module1 {
 		// The byte at offset 28 says whether the list owns its elements. Only when it is 1 is each
 		// element destroyed and freed. Otherwise the nodes are just unlinked, and the elements
 		// stay with whoever owns them.
-		if ((int) *(byte*)((IntPtr) s + 28) == 1)
+		if (*(byte*)((IntPtr) s + 28) == 1)
 		{
 			CBrowseElement* element = null;
 			while (*(int*) scan != 0)
@@ -318,7 +296,7 @@ internal partial class Module1 {
 			root = (SettingInfoRoot*) address;
 			Module1.SettingInfoRootFree(root);
 			Module1.delete(root);
-			*(int*) pref = (int) 0u;
+			*(int*) pref = 0;
 		}
 	}
 	internal static unsafe TCPIPSettingInfo GetSettingInfo(void*
@@ -335,7 +313,7 @@ internal partial class Module1 {
 		// Freeing an invalid or already freed handle throws. The cell is zeroed so that
 		// DeleteSettingInfoRef can tell it has been released.
 		handle.Free();
-		*(int*) s = (int) 0u;
+		*(int*) s = 0;
 	}
 	[SecuritySafeCritical]
 	internal static unsafe TCPIPSettingInfo SettingInfoRootGet(SettingInfoRoot* s)
@@ -595,7 +573,6 @@ internal partial class Module1 {
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool DataEditManagerIsConnected(CDataEditManager* s)
 	{
-		bool expected = true;
 		uint manager = (uint)(*(int*)((IntPtr) s + 12));
 		// With no manager in the slot, this reports disconnected instead of dereferencing a null
 		// root.
@@ -605,16 +582,15 @@ internal partial class Module1 {
 		}
 		// The manager is read through the edit-manager root and then treated as a DataCommManager
 		// to read its Connected flag.
-		DataCommManager dataCommManager = (DataCommManager) Module1.EditManagerRootGet((EditManagerRoot*) manager);
-		bool result = dataCommManager.Connected == expected;
-		return (bool) result;
+		DataCommManager dataCommManager = Module1.EditManagerRootGet((EditManagerRoot*) manager);
+		return dataCommManager.Connected;
 	}
 	internal static unsafe void CreateDataEditManagerRef(void** pref)
 	{
 		EditManagerRoot* result;
 		// The root is a single 4-byte cell that holds a GCHandle. The try/finally frees the cell
 		// if construction throws, and a failed allocation leaves the result null.
-		EditManagerRoot* ptr = (EditManagerRoot*) Module1.@new((uint) 4);
+		EditManagerRoot* ptr = (EditManagerRoot*) Module1.@new(4);
 		bool constructed = false;
 		try
 		{
@@ -651,7 +627,7 @@ internal partial class Module1 {
 			root = (EditManagerRoot*) address;
 			Module1.EditManagerRootFree(root);
 			Module1.delete(root);
-			*(int*) pref = (int) 0u;
+			*(int*) pref = 0;
 		}
 	}
 	internal static unsafe DataEditManager GetDataEditManager(void*
@@ -678,7 +654,7 @@ internal partial class Module1 {
 		// Freeing the handle lets the managed object be collected. The cell is zeroed so that a
 		// later Get cannot reach a stale handle.
 		handle.Free();
-		*(int*) s = (int) 0u;
+		*(int*) s = 0;
 	}
 	[DebuggerStepThrough]
 	[SecurityCritical]
@@ -688,7 +664,7 @@ internal partial class Module1 {
 	{
 		IntPtr address = new IntPtr(*(int*) s);
 		GCHandle handle = (GCHandle) address;
-		handle.Target = (object) t;
+		handle.Target = t;
 		return s;
 	}
 	[SecuritySafeCritical]
@@ -710,27 +686,25 @@ internal partial class Module1 {
 		uint manager = (uint)(*(int*)((IntPtr) s + 4));
 		if (manager != 0u)
 		{
-			*(int*)((IntPtr) s + 12) = (int) 0u;
+			*(int*)((IntPtr) s + 12) = 0;
 			Module1.StatusManagerRootGet((StatusManagerRoot*) manager).Disconnect(true);
 		}
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool DataStatusManagerIsConnected(CDataStatusManager* s)
 	{
-		bool expected = true;
 		uint manager = (uint)(*(int*)((IntPtr) s + 4));
 		if (manager == 0u)
 		{
 			return false;
 		}
-		DataCommManager dataCommManager = (DataCommManager) Module1.StatusManagerRootGet((StatusManagerRoot*) manager);
-		bool result = dataCommManager.Connected == expected;
-		return (bool) result;
+		DataCommManager dataCommManager = Module1.StatusManagerRootGet((StatusManagerRoot*) manager);
+		return dataCommManager.Connected;
 	}
 	internal static unsafe void CreateDataStatusManagerRef(void** pref)
 	{
 		StatusManagerRoot* result;
-		StatusManagerRoot* ptr = (StatusManagerRoot*) Module1.@new((uint) 4);
+		StatusManagerRoot* ptr = (StatusManagerRoot*) Module1.@new(4);
 		bool constructed = false;
 		try
 		{
@@ -763,7 +737,7 @@ internal partial class Module1 {
 			root = (StatusManagerRoot*) address;
 			Module1.StatusManagerRootFree(root);
 			Module1.delete(root);
-			*(int*) pref = (int) 0u;
+			*(int*) pref = 0;
 		}
 	}
 	[SecuritySafeCritical]
@@ -781,7 +755,7 @@ internal partial class Module1 {
 		IntPtr address = new IntPtr(*(int*) s);
 		GCHandle handle = (GCHandle) address;
 		handle.Free();
-		*(int*) s = (int) 0u;
+		*(int*) s = 0;
 	}
 	[SecurityCritical]
 	[DebuggerStepThrough]
@@ -791,7 +765,7 @@ internal partial class Module1 {
 	{
 		IntPtr address = new IntPtr(*(int*) s);
 		GCHandle handle = (GCHandle) address;
-		handle.Target = (object) t;
+		handle.Target = t;
 		return s;
 	}
 	[SecuritySafeCritical]
@@ -962,7 +936,7 @@ internal partial class Module1 {
 	internal static unsafe void CreateTCPIPSettingRef(void** pref)
 	{
 		SettingRoot* result;
-		SettingRoot* ptr = (SettingRoot*) Module1.@new((uint) 4);
+		SettingRoot* ptr = (SettingRoot*) Module1.@new(4);
 		bool constructed = false;
 		try
 		{
@@ -995,7 +969,7 @@ internal partial class Module1 {
 			root = (SettingRoot*) address;
 			Module1.SettingRootFree(root);
 			Module1.delete(root);
-			*(int*) pref = (int) 0u;
+			*(int*) pref = 0;
 		}
 	}
 	internal static unsafe void CreateSettingInfoRef(TCPIPSettingInfo
@@ -1004,7 +978,7 @@ internal partial class Module1 {
 		pref)
 	{
 		SettingInfoRoot* result;
-		SettingInfoRoot* ptr = (SettingInfoRoot*) Module1.@new((uint) 4);
+		SettingInfoRoot* ptr = (SettingInfoRoot*) Module1.@new(4);
 		bool constructed = false;
 		try
 		{
@@ -1043,7 +1017,7 @@ internal partial class Module1 {
 		IntPtr address = new IntPtr(*(int*) s);
 		GCHandle handle = (GCHandle) address;
 		handle.Free();
-		*(int*) s = (int) 0u;
+		*(int*) s = 0;
 	}
 	[DebuggerStepThrough]
 	[SecurityCritical]
@@ -1053,7 +1027,7 @@ internal partial class Module1 {
 	{
 		IntPtr address = new IntPtr(*(int*) s);
 		GCHandle handle = (GCHandle) address;
-		handle.Target = (object) t;
+		handle.Target = t;
 		return s;
 	}
 	[SecuritySafeCritical]
@@ -1082,7 +1056,7 @@ internal partial class Module1 {
 	{
 		IntPtr address = new IntPtr(*(int*) s);
 		GCHandle handle = (GCHandle) address;
-		handle.Target = (object) t;
+		handle.Target = t;
 		return s;
 	}
 }
