@@ -76,7 +76,7 @@ namespace MELDARIA.DPSP3CommManager
 		/// <summary>
 		/// FIFO queue for receive buffer
 		/// </summary>
-		private FIFOQueue m_rcvQueue = new FIFOQueue(2048 * 4);
+		private FIFOQueue m_rcvQueue = new FIFOQueue(g_nPacketLength * 4);
 
 		
 		/// <summary>
@@ -254,7 +254,7 @@ namespace MELDARIA.DPSP3CommManager
                 {
                     // Stopping key 1 matters because a DispatcherTimer repeats; without this the
                     // handler would fire again every six seconds.
-                    this.m_thTimeoutDisconnect.Stop(1);
+                    this.m_thTimeoutDisconnect.Stop((int)DISCONNECTORS.TOUT);
                 }
 
                 // disconnect
@@ -347,13 +347,13 @@ namespace MELDARIA.DPSP3CommManager
                     this.m_thTimeoutDisconnect = new TimerHelper();
                 }
                 // If timer has not yet been generated
-                if (this.m_thTimeoutDisconnect.IsEnabled(1) == false)
+                if (this.m_thTimeoutDisconnect.IsEnabled((int)DISCONNECTORS.TOUT) == false)
                 {
                     // The timer is registered only when key 1 is idle, so repeated calls do not
                     // restart the countdown. Start(1, 6000) then fires OnDisconnectTimeout after
                     // six seconds unless OnClose stops it first.
-                    this.m_thTimeoutDisconnect.RegisterTimer(1, this.OnDisconnectTimeout);
-                    this.m_thTimeoutDisconnect.Start(1, 6000); // 6sec timer start
+                    this.m_thTimeoutDisconnect.RegisterTimer((int)DISCONNECTORS.TOUT, this.OnDisconnectTimeout);
+                    this.m_thTimeoutDisconnect.Start((int)DISCONNECTORS.TOUT, 6000); // 6sec timer start
                 }
             }
             // When using upper level timeout processing without always making DPSP1 side
@@ -440,7 +440,7 @@ namespace MELDARIA.DPSP3CommManager
                     {
                         // Stops the six-second disconnect timer so that OnDisconnectTimeout does
                         // not also run after a close that has already arrived.
-                        this.m_thTimeoutDisconnect.Stop(1);
+                        this.m_thTimeoutDisconnect.Stop((int)DISCONNECTORS.TOUT);
                     }
 
                     // process at disconnect completion

@@ -482,8 +482,8 @@ namespace MELDARIA.DPSP3CommManager
                     // frame time before OnDisconnectTimeout runs. While it is enabled, ProcessSend
                     // and the query senders do not start WAITACK.
                     m_bDisconnect = true;
-                    m_thTimeoutDisconnect.RegisterTimer(1, OnDisconnectTimeout);
-                    m_thTimeoutDisconnect.Start(1, 5000);
+                    m_thTimeoutDisconnect.RegisterTimer((int)DISCONNECTORS.TOUT, OnDisconnectTimeout);
+                    m_thTimeoutDisconnect.Start((int)DISCONNECTORS.TOUT, 5000);
                 }
                 else// NG
                 {
@@ -721,7 +721,7 @@ namespace MELDARIA.DPSP3CommManager
             {
                 // The disconnect timer is stopped, closed and released on every close, whether the
                 // close was intended or not.
-                m_thTimeoutDisconnect.Stop(1);
+                m_thTimeoutDisconnect.Stop((int)DISCONNECTORS.TOUT);
                 m_thTimeoutDisconnect.Close();
                 m_thTimeoutDisconnect = null;
             }
@@ -875,7 +875,7 @@ namespace MELDARIA.DPSP3CommManager
                 bw.Write(msSendData.ToArray());
                 bw.Close();
                 //送信オーダ。
-                if (!m_thTimeoutDisconnect.IsEnabled(1))//切断タイムアウト待ちでない場合
+                if (!m_thTimeoutDisconnect.IsEnabled((int)DISCONNECTORS.TOUT))//切断タイムアウト待ちでない場合
                 {
                     // WAITACK is started before BeginSend, so even an immediate reply finds it
                     // running to stop. If the client is not connected, the frame is not sent, but
@@ -900,7 +900,7 @@ namespace MELDARIA.DPSP3CommManager
                 bw.Write(EndianHelper.Change(Convert.ToInt16(0)));
                 bw.Close();
                 //送信オーダ。
-                if (!m_thTimeoutDisconnect.IsEnabled(1))//切断タイムアウト待ちでない場合
+                if (!m_thTimeoutDisconnect.IsEnabled((int)DISCONNECTORS.TOUT))//切断タイムアウト待ちでない場合
                 {
                     m_thTimeout.Start(TIMEOUT.WAITACK, g_nWaitAck);//この条件で無いと切断時エラー発生
                 }
@@ -1935,7 +1935,7 @@ namespace MELDARIA.DPSP3CommManager
             bw.Write(EndianHelper.Change(Convert.ToInt16(0)));
             bw.Close();
             //送信
-            if (!m_thTimeoutDisconnect.IsEnabled(1))//切断タイムアウト待ちでない場合
+            if (!m_thTimeoutDisconnect.IsEnabled((int)DISCONNECTORS.TOUT))//切断タイムアウト待ちでない場合
             {
                 m_thTimeout.Start(TIMEOUT.WAITACK, g_nWaitAck);//この条件で無いと切断時エラー発生
             }
@@ -1967,7 +1967,7 @@ namespace MELDARIA.DPSP3CommManager
                 bw.Write(msSendData.ToArray());
                 bw.Close();
                 //送信オーダ。
-                if (!m_thTimeoutDisconnect.IsEnabled(1))//切断タイムアウト待ちでない場合
+                if (!m_thTimeoutDisconnect.IsEnabled((int)DISCONNECTORS.TOUT))//切断タイムアウト待ちでない場合
                 {
                     m_thTimeout.Start(TIMEOUT.WAITACK, g_nWaitAck);//この条件で無いと切断時エラー発生
                 }

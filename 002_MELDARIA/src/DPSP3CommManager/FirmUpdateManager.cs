@@ -196,7 +196,7 @@ namespace MELDARIA.DPSP3CommManager
                 m_thTimeout.RegisterTimer(TIMEOUT.RECEIVE, OnReceiveTimeout);
                 m_thTimeout.RegisterTimer(TIMEOUT.REQUEST, OnRequestTimeout);
                 m_thTimeout.RegisterTimer(TIMEOUT.REBOOT, OnRebootTimeout);
-                m_thTimeout.RegisterTimer(TIMEOUT.RECONFIRM, OnRecomfirmTimeout);
+                m_thTimeout.RegisterTimer(TIMEOUT.RECONFIRM, OnReconfirmTimeout);
             }
             catch (Exception ex) {
                 LoggingHelper.ErrorLog(ex);
@@ -365,7 +365,7 @@ namespace MELDARIA.DPSP3CommManager
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void OnRecomfirmTimeout (object sender, EventArgs e)
+        private void OnReconfirmTimeout (object sender, EventArgs e)
         {
             try {
                 // RECONFIRM is started with a 15000 ms window next to RECONNECT's 10000 ms, so
@@ -437,30 +437,30 @@ namespace MELDARIA.DPSP3CommManager
             // throws, and the empty catch turns that into a null return.
             try {
                 int start = 0;
-                int num1 = 0;
-                int num2 = 0;
-                List<uint> l = new List<uint>();
+                int nSpacePos = 0;
+                int nTokenLength = 0;
+                List<uint> lstValues = new List<uint>();
                 char[] delimiterChars = { '\r', '\n' };
 
-                // num1 becomes -1 when no space follows, and the loop ends after that final token
-                // is added.
-                while (num1 != -1) {
-                    num1 = sParam.IndexOf(' ', start);
-                    if (num1 == -1) {
-                        num2 = sParam.Length - start;
+                // nSpacePos becomes -1 when no space follows, and the loop ends after that final
+                // token is added.
+                while (nSpacePos != -1) {
+                    nSpacePos = sParam.IndexOf(' ', start);
+                    if (nSpacePos == -1) {
+                        nTokenLength = sParam.Length - start;
                     }
                     else {
-                        num2 = num1 - start;
+                        nTokenLength = nSpacePos - start;
                     }
                     // Only trailing CR and LF are trimmed, which handles a line break after the
                     // last value.
-                    string s = sParam.Substring(start, num2).TrimEnd(delimiterChars);
+                    string s = sParam.Substring(start, nTokenLength).TrimEnd(delimiterChars);
                     uint uValue = Convert.ToUInt32(s, 16);
 
-                    l.Add(uValue);
-                    start = num1 + 1;
+                    lstValues.Add(uValue);
+                    start = nSpacePos + 1;
                 }
-                return l.ToArray();
+                return lstValues.ToArray();
             }
             catch {
             }

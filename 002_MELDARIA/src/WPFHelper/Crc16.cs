@@ -60,8 +60,7 @@ namespace MELDARIA.WPFHelper
         //----------------------------------------------
         public static ushort CalcCrc16(byte[] aryData)
         {
-            ushort wCrc16 = 0xFFFF;
-            wCrc16 = 0xFFFF; // initialize the Crc16
+            ushort wCrc16 = 0xFFFF; // initialize the Crc16
             foreach (byte b in aryData)
             {
                 wCrc16 = Convert.ToUInt16(((wCrc16 << 8) ^ tbCrc[((wCrc16 >> 8) ^ b) & 0xFF]) & 0xFFFF);

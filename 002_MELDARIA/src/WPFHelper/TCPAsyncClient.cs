@@ -185,8 +185,6 @@ namespace MELDARIA.WPFHelper
         /// <returns></returns>
         protected void OnConnect(IAsyncResult ar)
         {
-            // Captured so the posted callback receives this instance.
-            TCPAsyncClient obj = this;
             Socket sock = null;
             Boolean bConnect = false;
 
@@ -235,7 +233,7 @@ namespace MELDARIA.WPFHelper
                     ProcessConnect = null;
 
                     //退避したデリゲートを post 呼びしConnect確定をUIスレッド通知
-                    m_dspCallback.BeginInvoke(DispatcherPriority.Normal, execute, obj, bConnect);
+                    m_dspCallback.BeginInvoke(DispatcherPriority.Normal, execute, this, bConnect);
                 }
             }
         }
