@@ -1,6 +1,6 @@
 /*
  * STAND-IN for the native host's runtime (the MFC-based 32-bit host program is not rebuilt here).
- * It gives 001_RuntimeSupport the functions it imports and calls: new and delete, and CPtrList's
+ * It gives RuntimeSupport the functions it imports and calls: new and delete, and CPtrList's
  * construct, destruct, AddTail and RemoveHead in MFC's 32-bit layout, which Module1 reads
  * directly. The bridge keeps native pointers in 4-byte cells, so all memory comes from an arena
  * mapped below 2 GiB; every pointer handed out fits a cell on a 64-bit machine.
