@@ -1,5 +1,5 @@
-// Jobs 20, 21 and 24: the bridge as the native host calls it (the host's part as the example
-// plays it, with its objects in the host runtime stand-in's memory).
+// The bridge as the native host calls it (the host's part as the example plays it, with its
+// objects in the host runtime stand-in's memory).
 using System;
 using System.Collections.Generic;
 using System.IO;

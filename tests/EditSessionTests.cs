@@ -1,4 +1,4 @@
-// Jobs 7 to 12: the edit session against the unit stand-in on 127.0.0.1.
+// The edit session against the unit stand-in on 127.0.0.1.
 using System;
 using System.Collections.Generic;
 using System.Linq;

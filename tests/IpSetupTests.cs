@@ -1,5 +1,5 @@
-// Jobs 1 to 5 and 17: IP setup over UDP against the unit stand-in, through the test NIC meld0
-// (10.77.0.1) to the unit's address 10.77.0.2, both on this machine (scripts/setup.sh).
+// IP setup over UDP against the unit stand-in, through the test NIC meld0 (10.77.0.1) to the
+// unit's address 10.77.0.2, both on this machine (scripts/setup.sh).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

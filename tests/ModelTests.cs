@@ -1,4 +1,4 @@
-// Jobs 6 and 18: sorting of found units, and the display models.
+// Sorting of found units, and the display models.
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Net;

@@ -1,4 +1,4 @@
-// Jobs 13 and 15: stored-data sync and firmware update, with FTP on the unit stand-in.
+// Stored-data sync and firmware update, with FTP on the unit stand-in.
 using System;
 using System.Collections.Generic;
 using System.IO;

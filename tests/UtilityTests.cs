@@ -1,4 +1,4 @@
-// Job 19: the utilities the sessions rest on.
+// The utilities the sessions rest on.
 using System;
 using System.Net;
 using System.Text;
