@@ -15,40 +15,40 @@ internal partial class Module1 {
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe CPtrList* PtrListConstruct(CPtrList* p0,
+	internal static extern unsafe CPtrList* PtrListConstruct(CPtrList* list,
 		int
-		p1);
+		blockSize);
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void* PtrListRemoveHead(CPtrList* p0);
+	internal static extern unsafe void* PtrListRemoveHead(CPtrList* list);
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe __POSITION* PtrListAddTail(CPtrList* p0,
-		void* p1);
+	internal static extern unsafe __POSITION* PtrListAddTail(CPtrList* list,
+		void* newElement);
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void PtrListDestruct(CPtrList* p0);
+	internal static extern unsafe void PtrListDestruct(CPtrList* list);
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void FreeMemory(void* p0);
+	internal static extern unsafe void FreeMemory(void* memory);
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void delete(void* p0);
+	internal static extern unsafe void delete(void* memory);
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ATL.CStringT* StringConstruct(ATL.CStringT*
-		p0);
+		str);
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void StringDestruct(ATL.CStringT*
-		p0);
+		str);
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
@@ -57,36 +57,36 @@ internal partial class Module1 {
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ATL.CStringT* StringAssign(ATL.CStringT*
-		p0,
-		char* p1);
+		str,
+		char* text);
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ATL.CStringT* StringConstruct(ATL.CStringT*
-		p0,
-		char* p1);
+		str,
+		char* text);
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* @new(uint
-		p0);
+		size);
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void* memcpy(void* p0,
-		void* p1,
+	internal static extern unsafe void* memcpy(void* destination,
+		void* source,
 		uint
-		p2);
+		count);
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe char* StringGetText(ATL.CSimpleStringT*
-		p0);
+		str);
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe __POSITION* StringListAddTail(CStringList* p0,
-		char* p1);
+	internal static extern unsafe __POSITION* StringListAddTail(CStringList* list,
+		char* text);
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
@@ -94,7 +94,7 @@ internal partial class Module1 {
 	[DllImport(NativeHostLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void* LocalFree(void* p0);
+	internal static extern unsafe void* LocalFree(void* memory);
 	internal static unsafe CBrowseElement* BrowseElementConstruct(CBrowseElement* s,
 		void*
 		adptee)
