@@ -240,14 +240,14 @@ internal partial class Module1 {
 	internal static unsafe void BrowseElementListRemoveAll(CBrowseElementList* s)
 	{
 		// Offset 12 of the list holds its count, so each loop runs until the list is empty.
-		CBrowseElementList* scan = (CBrowseElementList*)((IntPtr) s + 12);
+		int* count = (int*)((IntPtr) s + 12);
 		// The byte at offset 28 says whether the list owns its elements. Only when it is 1 is each
 		// element destroyed and freed. Otherwise the nodes are just unlinked, and the elements
 		// stay with whoever owns them.
 		if (*(byte*)((IntPtr) s + 28) == 1)
 		{
 			CBrowseElement* element = null;
-			while (*(int*) scan != 0)
+			while (*count != 0)
 			{
 				element = (CBrowseElement*) Module1.PtrListRemoveHead((CPtrList*) s);
 				if (element != null)
@@ -259,7 +259,7 @@ internal partial class Module1 {
 		}
 		else
 		{
-			while (*(int*) scan != 0)
+			while (*count != 0)
 			{
 				Module1.PtrListRemoveHead((CPtrList*) s);
 			}
@@ -274,8 +274,8 @@ internal partial class Module1 {
 		// copied.
 		Module1.BrowseElementListRemoveAll(s);
 		CBrowseElement* element = null;
-		CBrowseElementList* scan = (CBrowseElementList*)((IntPtr) source + 12);
-		while (*(int*) scan != 0)
+		int* count = (int*)((IntPtr) source + 12);
+		while (*count != 0)
 		{
 			element = (CBrowseElement*) Module1.PtrListRemoveHead((CPtrList*) source);
 			Module1.PtrListAddTail((CPtrList*) s, element);
